@@ -268,6 +268,7 @@ namespace GalteTix
 
             }
             FileTemp.Close();
+            Success = true;
 
             return Success;
         }

@@ -54,6 +54,19 @@ namespace GalteTix
         }
 
 
+        /// <summary>
+        /// The images a tool programs, in the order of ImageSelectionInformation, and the type
+        /// that opens each one.
+        /// </summary>
+        public static readonly string[] ImageNames = { "dbl.mbn", "fsbl.mbn", "osbl.mbn", "amss.mbn", "appsboot.mbn", "FLASH.bin", "dsp1.mbn", "EXTROM.bin" };
+        public static readonly StreamingDL_Process.OpenMultiImageType[] ImageTypes =
+        {
+            StreamingDL_Process.OpenMultiImageType.DBL, StreamingDL_Process.OpenMultiImageType.FSBL,
+            StreamingDL_Process.OpenMultiImageType.OSBL, StreamingDL_Process.OpenMultiImageType.AMSS_MODEM,
+            StreamingDL_Process.OpenMultiImageType.APPSBOOT, StreamingDL_Process.OpenMultiImageType.FLASH,
+            StreamingDL_Process.OpenMultiImageType.DSP1, StreamingDL_Process.OpenMultiImageType.EXTROM
+        };
+
         public static List<USBDevice_info> DownloadingList = new List<USBDevice_info>();
         public static List<USBDevice_info> WaitingList = new List<USBDevice_info>();
 

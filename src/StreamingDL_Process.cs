@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Threading;
 using System.IO.Ports;
-using StaticInformation;
 using System.Drawing;
 using System.Windows.Forms;
 
@@ -562,10 +561,10 @@ namespace GalteTix
                         }
                         else
                         {
-                            // Nothing waiting leaves rx_char unchanged, so the state machine below
-                            // sees the previous byte again. In the hunt and got-flag states this
-                            // repeats harmlessly.
+                            // Nothing waiting: wait and poll again, so the state machine below
+                            // never sees the previous byte twice.
                             Thread.Sleep(2);
+                            continue;
                         }
                     }
                     catch (System.Exception ex)
@@ -1193,6 +1192,7 @@ namespace GalteTix
                                 {
                                     WriteMessageToFile(StreamingDL_Log_enable, StreamingDL_sw, "[" + ImageName + "]SDLP_Partition_Table__Differential_Received!");
                                     UIStatusSetText("Partition Table is different!\r\nDevice Partition will be overriding!...");
+                                    Partition_override = true;
                                     DLstatus = StreamingDL_Process.SDLProgram_status.SDLP_WAIT;
                                 }
                                 else
@@ -2142,6 +2142,133 @@ namespace GalteTix
                 }
             }
             WriteMessageToFile(StreamingDL_Log_enable, StreamingDL_sw, "Check partition...[" + ImageName + "]...Exit!");
+            return Result;
+        }
+
+        /// <summary>
+        /// Backs up the device's NV items (BackupQcn), or restores them from that backup
+        /// (RestoreQcn), after Hello. It relies on the ReceiveResponse thread for replies and ends
+        /// true on the matching reply; an Error reply, or no reply after the retries, ends false.
+        /// </summary>
+        public bool BackupRestoreNVItem(bool Restore)
+        {
+            string ItemName = Restore ? "RestoreQcn" : "BackupQcn";
+            WriteMessageToFile(StreamingDL_Log_enable, StreamingDL_sw, ItemName + "...START!");
+            pkt_buffer CreateStreamingWrtie = new pkt_buffer(StreamingDL_PacketSize);
+            StreamingDL_Process.SDLProgram_status DLstatus = StreamingDL_Process.SDLProgram_status.SDLP_WAIT;
+            int WaitCounter = 0;
+            int TryCounter = 0;
+            bool Result = false;
+            while (DLstatus != StreamingDL_Process.SDLProgram_status.SDLP_EXIT)
+            {
+                switch (DLstatus)
+                {
+                    case StreamingDL_Process.SDLProgram_status.SDLP_WAIT:
+                        WriteMessageToFile(StreamingDL_Log_enable, StreamingDL_sw, "[" + ItemName + "]SDLP_Ready OK!");
+                        DLstatus = StreamingDL_Process.SDLProgram_status.SDLP_HELLO;
+                        break;
+                    case StreamingDL_Process.SDLProgram_status.SDLP_HELLO:
+                        try
+                        {
+                            //Send Hello
+                            WriteMessageToFile(StreamingDL_Log_enable, StreamingDL_sw, "[" + ItemName + "]SDLP_HELLO_Transfered!");
+                            StreamingDL_HelloPacket(ref CreateStreamingWrtie);
+                            serialPort1.Write(CreateStreamingWrtie.buf, 0, CreateStreamingWrtie.length + 1);
+                            DLstatus = StreamingDL_Process.SDLProgram_status.SDLP_HELLO_RSP;
+                            WaitCounter = 0;
+                            StreamingDLResponse_CurrentState = StreamingDL_Process.StreamingDLCMDType.SDLCMD_Waiting;
+                        }
+                        catch (System.Exception ex)
+                        {
+                            serialPort1.Close();
+                            WriteMessageToFile(StreamingDL_Log_enable, StreamingDL_sw, "[" + ItemName + "_ERR]SDLP_HELLO>" + ex.Message.ToString());
+                            DLstatus = StreamingDL_Process.SDLProgram_status.SDLP_EXIT;
+                        }
+                        break;
+                    case StreamingDL_Process.SDLProgram_status.SDLP_HELLO_RSP:
+                        if (StreamingDLResponse_CurrentState == StreamingDL_Process.StreamingDLCMDType.SDLCMD_Hello_Response)
+                        {
+                            TryCounter = 0;
+                            WriteMessageToFile(StreamingDL_Log_enable, StreamingDL_sw, "[" + ItemName + "]SDLP_HELLO_Received!");
+                            DLstatus = Restore ? StreamingDL_Process.SDLProgram_status.SDLP_RESTOREQCN : StreamingDL_Process.SDLProgram_status.SDLP_BACKUPQCN;
+                        }
+                        else
+                        {
+                            Thread.Sleep(2);
+                            WaitCounter++;
+                        }
+                        if (WaitCounter > 2000)
+                        {
+                            WriteMessageToFile(StreamingDL_Log_enable, StreamingDL_sw, "[" + ItemName + "_ERR]SDLP_HELLO_Timeout! TryAgain...");
+                            DLstatus = StreamingDL_Process.SDLProgram_status.SDLP_HELLO;
+                            TryCounter++;
+                        }
+                        if (TryCounter > 10)
+                        {
+                            WriteMessageToFile(StreamingDL_Log_enable, StreamingDL_sw, "[" + ItemName + "_ERR]SDLP_HELLO_Timeout! TryAgain...Over Retry!");
+                            DLstatus = StreamingDL_Process.SDLProgram_status.SDLP_EXIT;
+                        }
+                        break;
+                    case StreamingDL_Process.SDLProgram_status.SDLP_BACKUPQCN:
+                    case StreamingDL_Process.SDLProgram_status.SDLP_RESTOREQCN:
+                        try
+                        {
+                            if (Restore)
+                            {
+                                StreamingDL_RestoreQcnPacket(ref CreateStreamingWrtie);
+                            }
+                            else
+                            {
+                                StreamingDL_BackupQcnPacket(ref CreateStreamingWrtie);
+                            }
+                            WriteMessageToFile(StreamingDL_Log_enable, StreamingDL_sw, "[" + ItemName + "]SDLP_" + ItemName.ToUpper() + "_Transfered!");
+                            serialPort1.Write(CreateStreamingWrtie.buf, 0, CreateStreamingWrtie.length + 1);
+                            DLstatus = Restore ? StreamingDL_Process.SDLProgram_status.SDLP_RESTOREQCN_RSP : StreamingDL_Process.SDLProgram_status.SDLP_BACKUPQCN_RSP;
+                            WaitCounter = 0;
+                            StreamingDLResponse_CurrentState = StreamingDL_Process.StreamingDLCMDType.SDLCMD_Waiting;
+                        }
+                        catch (System.Exception ex)
+                        {
+                            serialPort1.Close();
+                            WriteMessageToFile(StreamingDL_Log_enable, StreamingDL_sw, "[" + ItemName + "_ERR]SDLP_" + ItemName.ToUpper() + ">" + ex.Message.ToString());
+                            DLstatus = StreamingDL_Process.SDLProgram_status.SDLP_EXIT;
+                        }
+                        break;
+                    case StreamingDL_Process.SDLProgram_status.SDLP_BACKUPQCN_RSP:
+                    case StreamingDL_Process.SDLProgram_status.SDLP_RESTOREQCN_RSP:
+                        if (StreamingDLResponse_CurrentState == (Restore ? StreamingDL_Process.StreamingDLCMDType.SDLCMD_RestoreQcn_Rsp : StreamingDL_Process.StreamingDLCMDType.SDLCMD_BackupQcn_Rsp))
+                        {
+                            WriteMessageToFile(StreamingDL_Log_enable, StreamingDL_sw, "[" + ItemName + "]SDLP_" + ItemName.ToUpper() + "_Received!");
+                            DLstatus = StreamingDL_Process.SDLProgram_status.SDLP_FINISH;
+                        }
+                        else if (StreamingDLResponse_CurrentState == StreamingDL_Process.StreamingDLCMDType.SDLCMD_Error)
+                        {
+                            WriteMessageToFile(StreamingDL_Log_enable, StreamingDL_sw, "[" + ItemName + "_ERR]SDLP_Error_Received!");
+                            DLstatus = StreamingDL_Process.SDLProgram_status.SDLP_EXIT;
+                        }
+                        else
+                        {
+                            Thread.Sleep(2);
+                            WaitCounter++;
+                        }
+                        if (WaitCounter > 10000)
+                        {
+                            WriteMessageToFile(StreamingDL_Log_enable, StreamingDL_sw, "[" + ItemName + "_ERR]SDLP_" + ItemName.ToUpper() + "_Timeout!");
+                            DLstatus = StreamingDL_Process.SDLProgram_status.SDLP_EXIT;
+                        }
+                        break;
+                    case StreamingDL_Process.SDLProgram_status.SDLP_FINISH:
+                        WriteMessageToFile(StreamingDL_Log_enable, StreamingDL_sw, ItemName + "...Complete!");
+                        Result = true;
+                        DLstatus = StreamingDL_Process.SDLProgram_status.SDLP_EXIT;
+                        break;
+                    default:
+                        WriteMessageToFile(StreamingDL_Log_enable, StreamingDL_sw, "[" + ItemName + "_ERR]Streaming Command undefined!");
+                        DLstatus = StreamingDL_Process.SDLProgram_status.SDLP_EXIT;
+                        break;
+                }
+            }
+            WriteMessageToFile(StreamingDL_Log_enable, StreamingDL_sw, ItemName + "...Exit!");
             return Result;
         }
     }
