@@ -1,4 +1,7 @@
+using System;
 using System.Collections.Generic;
+using System.Drawing;
+using System.IO;
 using System.IO.Ports;
 using System.Threading;
 using System.Windows.Forms;
@@ -68,7 +71,17 @@ namespace GalteTix
         private Label Percentage04;
         private Label Status04;
         private Label PortName04;
+        private FolderBrowserDialog folderBrowserDialog1;
         private System.ComponentModel.IContainer components = null;
+
+        /// <summary>
+        /// Each Device slot's controls, the port of the phone in it (null when free) and the
+        /// thread that downloads it; ProbingList holds the new ports whose NOP probe still runs.
+        /// </summary>
+        private StaticInformation.UI_Object[] DeviceUI = null;
+        private string[] DevicePort = new string[8];
+        private Thread[] DeviceThread = new Thread[8];
+        private List<string> ProbingList = new List<string>();
         public Alririo_Multiple_Download()
         {
             // Every control field stays null until this runs.
@@ -152,6 +165,7 @@ namespace GalteTix
             this.Percentage04 = new System.Windows.Forms.Label();
             this.Status04 = new System.Windows.Forms.Label();
             this.PortName04 = new System.Windows.Forms.Label();
+            this.folderBrowserDialog1 = new System.Windows.Forms.FolderBrowserDialog();
             this.Device08.SuspendLayout();
             this.Device07.SuspendLayout();
             this.groupBox2.SuspendLayout();
@@ -172,6 +186,7 @@ namespace GalteTix
             this.button2.TabIndex = 24;
             this.button2.Text = "Start";
             this.button2.UseVisualStyleBackColor = true;
+            this.button2.Click += new System.EventHandler(this.button2_Click);
             // 
             // Percentage08
             // 
@@ -321,6 +336,7 @@ namespace GalteTix
             // timer1
             // 
             this.timer1.Interval = 2000;
+            this.timer1.Tick += new System.EventHandler(this.timer1_Tick);
             // 
             // label1
             // 
@@ -339,6 +355,7 @@ namespace GalteTix
             this.button3.TabIndex = 27;
             this.button3.Text = "...";
             this.button3.UseVisualStyleBackColor = true;
+            this.button3.Click += new System.EventHandler(this.button3_Click);
             // 
             // groupBox2
             // 
@@ -385,6 +402,7 @@ namespace GalteTix
             // UpdateUITimer
             // 
             this.UpdateUITimer.Interval = 300;
+            this.UpdateUITimer.Tick += new System.EventHandler(this.UpdateUITimer_Tick);
             // 
             // Device06
             // 
@@ -591,6 +609,7 @@ namespace GalteTix
             this.button1.TabIndex = 15;
             this.button1.Text = "Browser";
             this.button1.UseVisualStyleBackColor = true;
+            this.button1.Click += new System.EventHandler(this.button1_Click);
             // 
             // button6
             // 
@@ -731,5 +750,220 @@ namespace GalteTix
             this.ResumeLayout(false);
             this.PerformLayout();
         }
+
+        #region Event
+        private void button1_Click(object sender, EventArgs e)
+        {
+            if (this.folderBrowserDialog1.ShowDialog() == DialogResult.OK)
+            {
+                this.ImageFolder.Text = this.folderBrowserDialog1.SelectedPath;
+            }
+        }
+
+        private void button3_Click(object sender, EventArgs e)
+        {
+            if (this.folderBrowserDialog1.ShowDialog() == DialogResult.OK)
+            {
+                this.BackupNVFolderPath.Text = this.folderBrowserDialog1.SelectedPath;
+            }
+        }
+
+        private void button2_Click(object sender, EventArgs e)
+        {
+            if (!File.Exists(Path.Combine(this.ImageFolder.Text, "NPRG8650.hex")) || !File.Exists(Path.Combine(this.ImageFolder.Text, "partition.mbn")))
+            {
+                MessageBox.Show("[" + this.ImageFolder.Text + "] has no NPRG8650.hex or partition.mbn!");
+                return;
+            }
+            this.DeviceUI = new StaticInformation.UI_Object[]
+            {
+                NewUI(this.PortName01, this.Status01, this.progressBar01, this.Percentage01),
+                NewUI(this.PortName02, this.Status02, this.progressBar02, this.Percentage02),
+                NewUI(this.PortName03, this.Status03, this.progressBar03, this.Percentage03),
+                NewUI(this.PortName04, this.Status04, this.progressBar04, this.Percentage04),
+                NewUI(this.PortName05, this.Status05, this.progressBar05, this.Percentage05),
+                NewUI(this.PortName06, this.Status06, this.progressBar06, this.Percentage06),
+                NewUI(this.PortName07, this.Status07, this.progressBar07, this.Percentage07),
+                NewUI(this.PortName08, this.Status08, this.progressBar08, this.Percentage08)
+            };
+            this.timer1.Start();
+            this.UpdateUITimer.Start();
+        }
+
+        /// <summary>
+        /// Every 2 s: a port that went away frees its slot once its download has ended, a new port
+        /// is probed, and a waiting phone takes the first free slot.
+        /// </summary>
+        private void timer1_Tick(object sender, EventArgs e)
+        {
+            List<string> Ports = new List<string>(SerialPort.GetPortNames());
+            lock (StaticInformation.thisLock)
+            {
+                for (int i = 0; i < this.DevicePort.Length; i++)
+                {
+                    if (this.DevicePort[i] != null && !Ports.Contains(this.DevicePort[i]) && !this.DeviceThread[i].IsAlive)
+                    {
+                        StaticInformation.DownloadingList.RemoveAll(t => t.PortName == this.DevicePort[i]);
+                        this.DevicePort[i] = null;
+                        this.DeviceUI[i].PortName.Text = "";
+                        this.DeviceUI[i].Status.Text = "Phone Disconnected";
+                        this.DeviceUI[i].Status.BackColor = SystemColors.Control;
+                        this.DeviceUI[i].DownloadingProgress.Value = 0;
+                        this.DeviceUI[i].Percentage.Text = "0%";
+                    }
+                }
+                StaticInformation.WaitingList.RemoveAll(t => !Ports.Contains(t.PortName));
+                foreach (string Port in Ports)
+                {
+                    if (!this.ProbingList.Contains(Port) && !StaticInformation.DownloadingList.Exists(t => t.PortName == Port) && !StaticInformation.WaitingList.Exists(t => t.PortName == Port))
+                    {
+                        this.ProbingList.Add(Port);
+                        Thread ProbeThread = new Thread(this.ProbePort);
+                        ProbeThread.IsBackground = true;
+                        ProbeThread.Start(Port);
+                    }
+                }
+                for (int i = 0; i < this.DevicePort.Length && StaticInformation.WaitingList.Count > 0; i++)
+                {
+                    if (this.DevicePort[i] == null)
+                    {
+                        StaticInformation.DeviceInfoInput device = new StaticInformation.DeviceInfoInput();
+                        device.Deviceinfo = StaticInformation.WaitingList[0];
+                        device.UI = this.DeviceUI[i];
+                        device.ImagePath = this.ImageFolder.Text;
+                        device.AlririoBackupNVFFile = this.BackupNVFolderPath.Text;
+                        StaticInformation.WaitingList.RemoveAt(0);
+                        StaticInformation.DownloadingList.Add(device.Deviceinfo);
+                        this.DevicePort[i] = device.Deviceinfo.PortName;
+                        this.DeviceThread[i] = new Thread(this.DownloadProcess);
+                        this.DeviceThread[i].IsBackground = true;
+                        this.DeviceThread[i].Start(device);
+                    }
+                }
+            }
+        }
+
+        private void UpdateUITimer_Tick(object sender, EventArgs e)
+        {
+            lock (StaticInformation.thisLock)
+            {
+                this.DownloadingCount.Text = StaticInformation.DownloadingList.Count.ToString();
+                this.WaitingCount.Text = StaticInformation.WaitingList.Count.ToString();
+            }
+        }
+        #endregion
+
+        #region Download
+        private static StaticInformation.UI_Object NewUI(Label PortName, Label Status, ProgressBar DownloadingProgress, Label Percentage)
+        {
+            StaticInformation.UI_Object UI = new StaticInformation.UI_Object();
+            UI.PortName = PortName;
+            UI.Status = Status;
+            UI.DownloadingProgress = DownloadingProgress;
+            UI.Percentage = Percentage;
+            return UI;
+        }
+
+        /// <summary>
+        /// A port whose device ACKs the DMSS NOP is a phone in download mode: it joins the waiting
+        /// list. A port that does not answer is probed again at a later tick.
+        /// </summary>
+        private void ProbePort(object PortName)
+        {
+            bool IsPhone = false;
+            SerialPort Port = new SerialPort((string)PortName, 115200);
+            try
+            {
+                Port.Open();
+                StaticInformation.DeviceInfoInput Probe = new StaticInformation.DeviceInfoInput();
+                Probe.UI.PortName = new Label();
+                DMSS_Process DMSS = new DMSS_Process(ref Port, Probe, null, false, null, null);
+                pkt_buffer NopPacket = new pkt_buffer(16);
+                DMSS.NopCommandPacket(ref NopPacket);
+                Port.Write(NopPacket.buf, 0, NopPacket.length + 1);
+                Port.ReadTimeout = 2000;
+                int Previous = 0;
+                int Data = 0;
+                while (!IsPhone)
+                {
+                    Data = Port.ReadByte();
+                    IsPhone = (Previous == DMSS_Process.ASYNC_HDLC_FLAG && Data == DMSS_Process.CMD_ACK);
+                    Previous = Data;
+                }
+            }
+            catch (Exception)
+            {
+                // No answer in time, or no such device: not a phone.
+            }
+            if (Port.IsOpen)
+            {
+                Port.Close();
+            }
+            lock (StaticInformation.thisLock)
+            {
+                this.ProbingList.Remove((string)PortName);
+                if (IsPhone)
+                {
+                    StaticInformation.USBDevice_info Info = new StaticInformation.USBDevice_info();
+                    Info.PortName = (string)PortName;
+                    Info.USBPortID = (string)PortName;
+                    Info.IsDLmode = true;
+                    Info.PlugInCount = 1;
+                    StaticInformation.WaitingList.Add(Info);
+                }
+            }
+        }
+
+        /// <summary>
+        /// One phone from the image folder: downloader over DMSS, partition table, each image
+        /// present in the folder over the streaming protocol, then reset.
+        /// </summary>
+        private void DownloadProcess(object Input)
+        {
+            StaticInformation.DeviceInfoInput device = (StaticInformation.DeviceInfoInput)Input;
+            string ImageFolder = device.ImagePath;
+            bool IsPass = false;
+            StreamWriter sw = Alririo_Single_Download_Tool.OpenLog(device.Deviceinfo.PortName);
+            SerialPort Port = new SerialPort(device.Deviceinfo.PortName, 115200);
+            try
+            {
+                Port.Open();
+                DMSS_Process DMSS = new DMSS_Process(ref Port, device, sw, true, new Semaphore(0, 1), new AutoResetEvent[] { new AutoResetEvent(false), new AutoResetEvent(false) });
+                if (DMSS.OpenFileSplit(ImageFolder))
+                {
+                    DMSS.TransferDownloader_New();
+                }
+                if (DMSS.TransferDownloaderIsSuccess)
+                {
+                    Port.Open();
+                    StreamingDL_Process SDL = Alririo_Single_Download_Tool.StartStreaming(Port, device, sw, ImageFolder);
+                    bool IsDifferentPartition;
+                    IsPass = SDL.CheckPartition(ImageFolder, "partition.mbn", StreamingDL_Process.StreamingDL_PacketSize, false, "partition.mbn", out IsDifferentPartition);
+                    for (int i = 0; i < StaticInformation.ImageNames.Length && IsPass; i++)
+                    {
+                        if (File.Exists(Path.Combine(ImageFolder, StaticInformation.ImageNames[i])))
+                        {
+                            SDL.UIStatusSetText("Programming " + StaticInformation.ImageNames[i] + "...");
+                            IsPass = SDL.ProgramImage(ImageFolder, StaticInformation.ImageNames[i], StaticInformation.ImageTypes[i], StreamingDL_Process.StreamingDL_PacketSize, IsDifferentPartition, "partition.mbn");
+                        }
+                    }
+                    string ErrorMessage;
+                    IsPass = IsPass && Alririo_Single_Download_Tool.ResetDevice(SDL, Port, out ErrorMessage) == ErrorCodeList.Pass;
+                    Alririo_Single_Download_Tool.StopStreaming(SDL);
+                }
+            }
+            catch (Exception ex)
+            {
+                sw.WriteLine("[Download_ERR]" + ex.Message);
+            }
+            Port.Close();
+            sw.Close();
+            this.Invoke((MethodInvoker)delegate
+            {
+                device.UI.Status.Text = IsPass ? "Download Completed!" : "Download Fail!";
+                device.UI.Status.BackColor = IsPass ? Color.LightGreen : Color.Red;
+            });
+        }
+        #endregion
     }
 }

@@ -34,9 +34,17 @@ namespace Phone
             bool inFrame = false, escaped = false;
             while (true)
             {
-                int b = port.ReadByte();
-                if (b < 0)
-                    return 1;
+                int b;
+                try
+                {
+                    b = port.ReadByte();
+                }
+                catch (IOException)
+                {
+                    // The host end closing and opening again can make a read fail for a moment.
+                    System.Threading.Thread.Sleep(1);
+                    continue;
+                }
                 if (b == Flag)
                 {
                     if (inFrame && frame.Count >= 3 && Checks(frame) && !Handle(frame.GetRange(0, frame.Count - 2).ToArray()))
