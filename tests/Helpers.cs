@@ -23,6 +23,7 @@ namespace GalteTix.Tests
         {
             Port = port;
             Folder = folder ?? NewFolder();
+            File.Delete(port);
             process = Process.Start(new ProcessStartInfo("bash", Root + "/stubs/phone.sh " + port + " " + Folder) { UseShellExecute = false });
             Assert.True(Helpers.WaitUntil(() => File.Exists(port), 10000), "no cable on " + port);
         }
