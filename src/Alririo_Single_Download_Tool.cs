@@ -18,19 +18,19 @@ namespace GalteTix
         private Button button1;
         private Label label2;
         private ComboBox PortList;
-        private Button button2;
-        private Button button3;
+        protected Button button2;
+        protected Button button3;
         private GroupBox Device01;
         private Label PortName01;
         private Label Status01;
         private ProgressBar progressBar01;
         private Label Percentage01;
         private Label InformationBoard;
-        private SerialPort QC_SerialPort;
+        protected SerialPort QC_SerialPort;
         private OpenFileDialog openFileDialog1;
         private System.ComponentModel.IContainer components = null;
 
-        private Thread DownloadThread = null;
+        protected Thread DownloadThread = null;
 
         public Alririo_Single_Download_Tool()
         {
@@ -226,12 +226,31 @@ namespace GalteTix
             }
         }
 
-        private void button2_Click(object sender, EventArgs e)
+        protected virtual void button2_Click(object sender, EventArgs e)
         {
             if (this.DownloadThread != null && this.DownloadThread.IsAlive)
             {
                 return;
             }
+            this.DownloadThread = new Thread(this.DownloadProcess);
+            this.DownloadThread.IsBackground = true;
+            this.DownloadThread.Start(this.NewDevice());
+        }
+
+        protected virtual void button3_Click(object sender, EventArgs e)
+        {
+            if (this.DownloadThread == null || !this.DownloadThread.IsAlive)
+            {
+                this.Close();
+            }
+        }
+        #endregion
+
+        #region Download
+        /// <summary> The phone of the port list with this window's controls, its status reset
+        /// </summary>
+        internal StaticInformation.DeviceInfoInput NewDevice()
+        {
             StaticInformation.DeviceInfoInput device = new StaticInformation.DeviceInfoInput();
             device.Deviceinfo.PortName = this.PortList.Text;
             device.ImagePath = this.ImageFile.Text;
@@ -244,21 +263,9 @@ namespace GalteTix
             this.Status01.Text = "Checking image file...";
             this.Status01.BackColor = SystemColors.Control;
             this.InformationBoard.Text = "";
-            this.DownloadThread = new Thread(this.DownloadProcess);
-            this.DownloadThread.IsBackground = true;
-            this.DownloadThread.Start(device);
+            return device;
         }
 
-        private void button3_Click(object sender, EventArgs e)
-        {
-            if (this.DownloadThread == null || !this.DownloadThread.IsAlive)
-            {
-                this.Close();
-            }
-        }
-        #endregion
-
-        #region Download
         private void DownloadProcess(object Input)
         {
             StaticInformation.DeviceInfoInput device = (StaticInformation.DeviceInfoInput)Input;
@@ -272,7 +279,7 @@ namespace GalteTix
                 ErrorCode = this.ProgrammingPhone(AMF, device, sw, out ErrorMessage);
             }
             sw.Close();
-            this.ShowResult(ErrorCode, ErrorMessage);
+            this.ShowResult("Download", ErrorCode == ErrorCodeList.Pass, ErrorCode, ErrorMessage);
         }
 
         private ErrorCodeList ProgrammingPhone(AlririoMergeFile AMF, StaticInformation.DeviceInfoInput device, StreamWriter sw, out string ErrorMessage)
@@ -429,13 +436,13 @@ namespace GalteTix
             this.Invoke((MethodInvoker)delegate { this.InformationBoard.Text = text; });
         }
 
-        private void ShowResult(ErrorCodeList ErrorCode, string ErrorMessage)
+        internal void ShowResult(string ItemName, bool IsPass, ErrorCodeList ErrorCode, string ErrorMessage)
         {
             this.Invoke((MethodInvoker)delegate
             {
-                this.Status01.Text = (ErrorCode == ErrorCodeList.Pass) ? "Download Completed!" : "Download Fail!";
-                this.Status01.BackColor = (ErrorCode == ErrorCodeList.Pass) ? Color.LightGreen : Color.Red;
-                this.InformationBoard.Text += (ErrorCode == ErrorCodeList.Pass) ? "Download Completed!" : ErrorCode.ToString() + (ErrorMessage == null ? "" : "\r\n" + ErrorMessage);
+                this.Status01.Text = ItemName + (IsPass ? " Completed!" : " Fail!");
+                this.Status01.BackColor = IsPass ? Color.LightGreen : Color.Red;
+                this.InformationBoard.Text += this.Status01.Text + (ErrorCode == ErrorCodeList.Pass ? "" : "\r\n" + ErrorCode.ToString()) + (ErrorMessage == null ? "" : "\r\n" + ErrorMessage);
             });
         }
         #endregion
