@@ -127,6 +127,17 @@ namespace GalteTix.Tests
             return device;
         }
 
+        /// <summary> A cable with no phone: its other end is PORT.other
+        /// </summary>
+        public static Process StartCable(string port)
+        {
+            File.Delete(port);
+            File.Delete(port + ".other");
+            var cable = Process.Start("socat", "pty,raw,echo=0,link=" + port + " pty,raw,echo=0,link=" + port + ".other");
+            Assert.True(WaitUntil(() => File.Exists(port) && File.Exists(port + ".other"), 5000));
+            return cable;
+        }
+
         public static SerialPort OpenPort(string port)
         {
             var serialPort = new SerialPort(port, 115200);

@@ -30,6 +30,7 @@ namespace GalteTix.Tests
                     window.Find("ImageFolder").Text = Helpers.Images;
                 });
                 window.Click("button2");
+                var silentPort = Helpers.StartCable("/dev/ttyUSB69");
                 using (var phone1 = new StandInPhone("/dev/ttyUSB70"))
                 using (var phone2 = new StandInPhone("/dev/ttyUSB71"))
                 {
@@ -47,10 +48,12 @@ namespace GalteTix.Tests
                     }
                     Assert.True(Helpers.WaitUntil(() => window.Text("DownloadingCount") == "0" && window.Text("WaitingCount") == "0" && window.Text("Status01") == "Phone Disconnected" && window.Text("Status02") == "Phone Disconnected", 10000));
                 }
+                silentPort.Kill();
                 lock (statuses)
                 {
                     Assert.Contains("Status01:Download Completed!", statuses);
                     Assert.Contains("Status02:Download Completed!", statuses);
+                    Assert.DoesNotContain(statuses, status => status.StartsWith("Status03"));
                 }
                 lock (counts)
                     Assert.Contains("2", counts);

@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.IO.Ports;
 using System.Threading;
@@ -64,6 +63,30 @@ namespace GalteTix.Tests
                 port.Open();
                 AssertHelloAnswered(port, device);
                 port.Close();
+            }
+        }
+
+        [Fact]
+        public void DownloaderToADeviceThatNeverAcksEndsOverRetry()
+        {
+            string name = NewPort();
+            var cable = Helpers.StartCable(name);
+            try
+            {
+                SerialPort port = Helpers.OpenPort(name);
+                SerialPort other = Helpers.OpenPort(name + ".other");
+                new Thread(() => { try { while (true) other.ReadByte(); } catch (Exception) { } }) { IsBackground = true }.Start();
+                var DMSS = new DMSS_Process(ref port, Helpers.Device(name), null, false, new Semaphore(0, 1), ExitEvents());
+                Assert.True(DMSS.OpenFileSplit(Helpers.Images));
+                DMSS.TransferDownloader_New();
+                Assert.False(DMSS.TransferDownloaderIsSuccess);
+                Assert.Equal(ErrorCodeList.SendDownloaderSendDataOverRetry, DMSS.ErrorCode);
+                port.Close();
+                other.Close();
+            }
+            finally
+            {
+                cable.Kill();
             }
         }
 
@@ -173,12 +196,9 @@ namespace GalteTix.Tests
         public void ReplyInTwoPiecesIsDecodedAndABadCrcDropped()
         {
             string port = NewPort();
-            File.Delete(port);
-            File.Delete(port + ".other");
-            var cable = Process.Start("socat", "pty,raw,echo=0,link=" + port + " pty,raw,echo=0,link=" + port + ".other");
+            var cable = Helpers.StartCable(port);
             try
             {
-                Assert.True(Helpers.WaitUntil(() => File.Exists(port) && File.Exists(port + ".other"), 5000));
                 SerialPort host = Helpers.OpenPort(port);
                 SerialPort other = Helpers.OpenPort(port + ".other");
                 var SDL = new StreamingDL_Process(ref host, Helpers.Device(port), null, false, new Semaphore(0, 1), new[] { new AutoResetEvent(false) }, null);
