@@ -15,9 +15,8 @@ namespace GalteTix.Tests
 
         private static AutoResetEvent[] ExitEvents() { return new[] { new AutoResetEvent(false), new AutoResetEvent(false) }; }
 
-        private static void AssertHelloAnswered(SerialPort port, StaticInformation.DeviceInfoInput device)
+        private static void AssertHelloAnswered(StreamingDL_Process SDL, SerialPort port)
         {
-            StreamingDL_Process SDL = Alririo_Single_Download_Tool.StartStreaming(port, device, StreamWriter.Null, Helpers.Images);
             pkt_buffer hello = new pkt_buffer(128);
             SDL.StreamingDL_HelloPacket(ref hello);
             port.Write(hello.buf, 0, hello.length + 1);
@@ -52,16 +51,11 @@ namespace GalteTix.Tests
         {
             using (var phone = new StandInPhone(NewPort()))
             {
-                SerialPort port = Helpers.OpenPort(phone.Port);
-                var device = Helpers.Device(phone.Port);
-                var DMSS = new DMSS_Process(ref port, device, null, false, new Semaphore(0, 1), ExitEvents());
-                Assert.True(DMSS.OpenFileSplit(Helpers.Images));
-                DMSS.TransferDownloader_New();
-                Assert.True(DMSS.TransferDownloaderIsSuccess);
+                SerialPort port;
+                var SDL = Streaming(phone, Helpers.Images, out port);
                 Assert.True(Helpers.WaitUntil(() => File.Exists(phone.Flash("downloader.bin")), 5000));
                 Assert.Equal(Helpers.HexData(Helpers.Images + "/NPRG8650.hex"), File.ReadAllBytes(phone.Flash("downloader.bin")));
-                port.Open();
-                AssertHelloAnswered(port, device);
+                AssertHelloAnswered(SDL, port);
                 port.Close();
             }
         }
@@ -105,7 +99,7 @@ namespace GalteTix.Tests
                 Assert.True(DMSS.DMSS_Exit_Events[0].WaitOne(5000), "reply thread still running");
                 Assert.True(Helpers.WaitUntil(() => File.Exists(phone.Flash("downloader.bin")), 5000));
                 Assert.Equal(Helpers.HexData(Helpers.Images + "/NPRG8650.hex"), File.ReadAllBytes(phone.Flash("downloader.bin")));
-                AssertHelloAnswered(port, device);
+                AssertHelloAnswered(Alririo_Single_Download_Tool.StartStreaming(port, device, StreamWriter.Null, Helpers.Images), port);
                 port.Close();
             }
         }
