@@ -2173,10 +2173,11 @@ namespace GalteTix
                             //Send Hello
                             WriteMessageToFile(StreamingDL_Log_enable, StreamingDL_sw, "[" + ItemName + "]SDLP_HELLO_Transfered!");
                             StreamingDL_HelloPacket(ref CreateStreamingWrtie);
+                            // Waiting is set before the write, so that a quick reply is not overwritten.
+                            StreamingDLResponse_CurrentState = StreamingDL_Process.StreamingDLCMDType.SDLCMD_Waiting;
                             serialPort1.Write(CreateStreamingWrtie.buf, 0, CreateStreamingWrtie.length + 1);
                             DLstatus = StreamingDL_Process.SDLProgram_status.SDLP_HELLO_RSP;
                             WaitCounter = 0;
-                            StreamingDLResponse_CurrentState = StreamingDL_Process.StreamingDLCMDType.SDLCMD_Waiting;
                         }
                         catch (System.Exception ex)
                         {
@@ -2222,10 +2223,10 @@ namespace GalteTix
                                 StreamingDL_BackupQcnPacket(ref CreateStreamingWrtie);
                             }
                             WriteMessageToFile(StreamingDL_Log_enable, StreamingDL_sw, "[" + ItemName + "]SDLP_" + ItemName.ToUpper() + "_Transfered!");
+                            StreamingDLResponse_CurrentState = StreamingDL_Process.StreamingDLCMDType.SDLCMD_Waiting;
                             serialPort1.Write(CreateStreamingWrtie.buf, 0, CreateStreamingWrtie.length + 1);
                             DLstatus = Restore ? StreamingDL_Process.SDLProgram_status.SDLP_RESTOREQCN_RSP : StreamingDL_Process.SDLProgram_status.SDLP_BACKUPQCN_RSP;
                             WaitCounter = 0;
-                            StreamingDLResponse_CurrentState = StreamingDL_Process.StreamingDLCMDType.SDLCMD_Waiting;
                         }
                         catch (System.Exception ex)
                         {

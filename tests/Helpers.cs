@@ -25,7 +25,10 @@ namespace GalteTix.Tests
             Folder = folder ?? NewFolder();
             File.Delete(port);
             process = Process.Start(new ProcessStartInfo("bash", Root + "/stubs/phone.sh " + port + " " + Folder) { UseShellExecute = false });
-            Assert.True(Helpers.WaitUntil(() => File.Exists(port), 10000), "no cable on " + port);
+            bool plugged = Helpers.WaitUntil(() => File.Exists(port), 30000);
+            if (!plugged)
+                Dispose();
+            Assert.True(plugged, "no cable on " + port);
         }
 
         public string Flash(string name) { return Path.Combine(Folder, name); }
@@ -73,6 +76,7 @@ namespace GalteTix.Tests
                 Form.Shown += (s, e) => shown.Set();
                 Application.Run(Form);
             });
+            thread.IsBackground = true;
             thread.SetApartmentState(ApartmentState.STA);
             thread.Start();
             Assert.True(shown.WaitOne(30000), "window not shown");

@@ -31,24 +31,30 @@ namespace GalteTix.Tests
                 });
                 window.Click("button2");
                 var silentPort = Helpers.StartCable("/dev/ttyUSB69");
-                using (var phone1 = new StandInPhone("/dev/ttyUSB70"))
-                using (var phone2 = new StandInPhone("/dev/ttyUSB71"))
+                try
                 {
-                    Assert.True(phone1.WaitForExit(90000) && phone2.WaitForExit(90000), "phones not reset");
-                    foreach (var phone in new[] { phone1, phone2 })
+                    using (var phone1 = new StandInPhone("/dev/ttyUSB70"))
+                    using (var phone2 = new StandInPhone("/dev/ttyUSB71"))
                     {
-                        for (int i = 0; i < StaticInformation.ImageNames.Length; i++)
+                        Assert.True(phone1.WaitForExit(90000) && phone2.WaitForExit(90000), "phones not reset");
+                        foreach (var phone in new[] { phone1, phone2 })
                         {
-                            string source = Path.Combine(Helpers.Images, StaticInformation.ImageNames[i]);
-                            string flashed = phone.Flash("image-" + ((byte)StaticInformation.ImageTypes[i]).ToString("X2") + ".bin");
-                            Assert.Equal(File.Exists(source), File.Exists(flashed));
-                            if (File.Exists(source))
-                                Assert.Equal(File.ReadAllBytes(source), File.ReadAllBytes(flashed));
+                            for (int i = 0; i < StaticInformation.ImageNames.Length; i++)
+                            {
+                                string source = Path.Combine(Helpers.Images, StaticInformation.ImageNames[i]);
+                                string flashed = phone.Flash("image-" + ((byte)StaticInformation.ImageTypes[i]).ToString("X2") + ".bin");
+                                Assert.Equal(File.Exists(source), File.Exists(flashed));
+                                if (File.Exists(source))
+                                    Assert.Equal(File.ReadAllBytes(source), File.ReadAllBytes(flashed));
+                            }
                         }
+                        Assert.True(Helpers.WaitUntil(() => window.Text("DownloadingCount") == "0" && window.Text("WaitingCount") == "0" && window.Text("Status01") == "Phone Disconnected" && window.Text("Status02") == "Phone Disconnected", 10000));
                     }
-                    Assert.True(Helpers.WaitUntil(() => window.Text("DownloadingCount") == "0" && window.Text("WaitingCount") == "0" && window.Text("Status01") == "Phone Disconnected" && window.Text("Status02") == "Phone Disconnected", 10000));
                 }
-                silentPort.Kill();
+                finally
+                {
+                    silentPort.Kill();
+                }
                 lock (statuses)
                 {
                     Assert.Contains("Status01:Download Completed!", statuses);
