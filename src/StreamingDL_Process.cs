@@ -1030,10 +1030,10 @@ namespace GalteTix
                                     // The packet is sent as buf from index 0 for length + 1 bytes,
                                     // as pkt_buffer builds it. Every send in this file follows the
                                     // same convention.
+                                    StreamingDLResponse_CurrentState = StreamingDL_Process.StreamingDLCMDType.SDLCMD_Waiting;
                                     serialPort1.Write(CreateStreamingWrtie.buf, 0, CreateStreamingWrtie.length + 1);
                                     DLstatus = StreamingDL_Process.SDLProgram_status.SDLP_HELLO_RSP;
                                     WaitCounter = 0;
-                                    StreamingDLResponse_CurrentState = StreamingDL_Process.StreamingDLCMDType.SDLCMD_Waiting;
                                 }
                                 catch (System.Exception ex)
                                 {
@@ -1068,10 +1068,10 @@ namespace GalteTix
                                 {
                                     //Send Close
                                     WriteMessageToFile(StreamingDL_Log_enable, StreamingDL_sw, "[" + ImageName + "]SDLP_CLOSE_Transfered!");
+                                    StreamingDLResponse_CurrentState = StreamingDL_Process.StreamingDLCMDType.SDLCMD_Waiting;
                                     serialPort1.Write(CreateStreamingWrtie.buf, 0, CreateStreamingWrtie.length + 1);
                                     DLstatus = StreamingDL_Process.SDLProgram_status.SDLP_CLOSE_RSP;
                                     WaitCounter = 0;
-                                    StreamingDLResponse_CurrentState = StreamingDL_Process.StreamingDLCMDType.SDLCMD_Waiting;
                                 }
                                 catch (System.Exception ex)
                                 {
@@ -1110,10 +1110,10 @@ namespace GalteTix
                                     StreamingDL_SecurityModePacket(ref CreateStreamingWrtie);
                                     //Send Mode
                                     WriteMessageToFile(StreamingDL_Log_enable, StreamingDL_sw, "[" + ImageName + "]SDLP_SECURITY_MODE_Transfered!");
+                                    StreamingDLResponse_CurrentState = StreamingDL_Process.StreamingDLCMDType.SDLCMD_Waiting;
                                     serialPort1.Write(CreateStreamingWrtie.buf, 0, CreateStreamingWrtie.length + 1);
                                     DLstatus = StreamingDL_Process.SDLProgram_status.SDLP_SECURITY_RSP;
                                     WaitCounter = 0;
-                                    StreamingDLResponse_CurrentState = StreamingDL_Process.StreamingDLCMDType.SDLCMD_Waiting;
                                 }
                                 catch (System.Exception ex)
                                 {
@@ -1155,10 +1155,10 @@ namespace GalteTix
                                             StreamingDL_PartitionTablePacket(ref PartitionTableBinaryData, ref CreateStreamingWrtie, Partition_override);
                                             //Send Mode
                                             WriteMessageToFile(StreamingDL_Log_enable, StreamingDL_sw, "[" + ImageName + "]SDLP_PARTITION_TABLE_Transfered!");
+                                            StreamingDLResponse_CurrentState = StreamingDL_Process.StreamingDLCMDType.SDLCMD_Waiting;
                                             serialPort1.Write(CreateStreamingWrtie.buf, 0, CreateStreamingWrtie.length + 1);
                                             DLstatus = StreamingDL_Process.SDLProgram_status.SDLP_PARTITION_TABLE_RSP;
                                             WaitCounter = 0;
-                                            StreamingDLResponse_CurrentState = StreamingDL_Process.StreamingDLCMDType.SDLCMD_Waiting;
                                         }
                                         catch (System.Exception ex)
                                         {
@@ -1212,10 +1212,10 @@ namespace GalteTix
                                     StreamingDL_OpenMultiImagePacket(CurrentImage, ref CreateStreamingWrtie);
                                     //Send mulit packet
                                     WriteMessageToFile(StreamingDL_Log_enable, StreamingDL_sw, "[" + ImageName + "]SDLP_OPEN_MULTIIMAGE_Transfered!");
+                                    StreamingDLResponse_CurrentState = StreamingDL_Process.StreamingDLCMDType.SDLCMD_Waiting;
                                     serialPort1.Write(CreateStreamingWrtie.buf, 0, CreateStreamingWrtie.length + 1);
                                     DLstatus = StreamingDL_Process.SDLProgram_status.SDLP_OPEN_MULTIIMAGE_RSP;
                                     WaitCounter = 0;
-                                    StreamingDLResponse_CurrentState = StreamingDL_Process.StreamingDLCMDType.SDLCMD_Waiting;
                                 }
                                 catch (System.Exception ex)
                                 {
@@ -1679,10 +1679,10 @@ namespace GalteTix
                                 //Send Hello
                                 WriteMessageToFile(StreamingDL_Log_enable, StreamingDL_sw, "[" + ImageName + "]SDLP_HELLO_Transfered!");
                                 StreamingDL_HelloPacket(ref CreateStreamingWrtie);
+                                StreamingDLResponse_CurrentState = StreamingDL_Process.StreamingDLCMDType.SDLCMD_Waiting;
                                 serialPort1.Write(CreateStreamingWrtie.buf, 0, CreateStreamingWrtie.length + 1);
                                 DLstatus = StreamingDL_Process.SDLProgram_status.SDLP_HELLO_RSP;
                                 WaitCounter = 0;
-                                StreamingDLResponse_CurrentState = StreamingDL_Process.StreamingDLCMDType.SDLCMD_Waiting;
                             }
                             catch (System.Exception ex)
                             {
@@ -1714,10 +1714,10 @@ namespace GalteTix
                             {
                                 //Send Close
                                 WriteMessageToFile(StreamingDL_Log_enable, StreamingDL_sw, "[" + ImageName + "]SDLP_CLOSE_Transfered!");
+                                StreamingDLResponse_CurrentState = StreamingDL_Process.StreamingDLCMDType.SDLCMD_Waiting;
                                 serialPort1.Write(CreateStreamingWrtie.buf, 0, CreateStreamingWrtie.length + 1);
                                 DLstatus = StreamingDL_Process.SDLProgram_status.SDLP_CLOSE_RSP;
                                 WaitCounter = 0;
-                                StreamingDLResponse_CurrentState = StreamingDL_Process.StreamingDLCMDType.SDLCMD_Waiting;
                             }
                             catch (System.Exception ex)
                             {
@@ -1756,10 +1756,10 @@ namespace GalteTix
                                 StreamingDL_SecurityModePacket(ref CreateStreamingWrtie);
                                 //Send Mode
                                 WriteMessageToFile(StreamingDL_Log_enable, StreamingDL_sw, "[" + ImageName + "]SDLP_SECURITY_MODE_Transfered!");
+                                StreamingDLResponse_CurrentState = StreamingDL_Process.StreamingDLCMDType.SDLCMD_Waiting;
                                 serialPort1.Write(CreateStreamingWrtie.buf, 0, CreateStreamingWrtie.length + 1);
                                 DLstatus = StreamingDL_Process.SDLProgram_status.SDLP_SECURITY_RSP;
                                 WaitCounter = 0;
-                                StreamingDLResponse_CurrentState = StreamingDL_Process.StreamingDLCMDType.SDLCMD_Waiting;
                             }
                             catch (System.Exception ex)
                             {
@@ -1797,10 +1797,10 @@ namespace GalteTix
                                         StreamingDL_PartitionTablePacket(ref PartitionTableBinaryData, ref CreateStreamingWrtie, Partition_override);
                                         //Send Mode
                                         WriteMessageToFile(StreamingDL_Log_enable, StreamingDL_sw, "[" + ImageName + "]SDLP_PARTITION_TABLE_Transfered!");
+                                        StreamingDLResponse_CurrentState = StreamingDL_Process.StreamingDLCMDType.SDLCMD_Waiting;
                                         serialPort1.Write(CreateStreamingWrtie.buf, 0, CreateStreamingWrtie.length + 1);
                                         DLstatus = StreamingDL_Process.SDLProgram_status.SDLP_PARTITION_TABLE_RSP;
                                         WaitCounter = 0;
-                                        StreamingDLResponse_CurrentState = StreamingDL_Process.StreamingDLCMDType.SDLCMD_Waiting;
                                     }
                                     catch (System.Exception ex)
                                     {
@@ -1854,10 +1854,10 @@ namespace GalteTix
                                 StreamingDL_OpenMultiImagePacket(CurrentImage, ref CreateStreamingWrtie);
                                 //Send mulit packet
                                 WriteMessageToFile(StreamingDL_Log_enable, StreamingDL_sw, "[" + ImageName + "]SDLP_OPEN_MULTIIMAGE_Transfered!");
+                                StreamingDLResponse_CurrentState = StreamingDL_Process.StreamingDLCMDType.SDLCMD_Waiting;
                                 serialPort1.Write(CreateStreamingWrtie.buf, 0, CreateStreamingWrtie.length + 1);
                                 DLstatus = StreamingDL_Process.SDLProgram_status.SDLP_OPEN_MULTIIMAGE_RSP;
                                 WaitCounter = 0;
-                                StreamingDLResponse_CurrentState = StreamingDL_Process.StreamingDLCMDType.SDLCMD_Waiting;
                             }
                             catch (System.Exception ex)
                             {
@@ -1943,10 +1943,10 @@ namespace GalteTix
                             //Send Hello
                             WriteMessageToFile(StreamingDL_Log_enable, StreamingDL_sw, "[" + ImageName + "]SDLP_HELLO_Transfered!");
                             StreamingDL_HelloPacket(ref CreateStreamingWrtie);
+                            StreamingDLResponse_CurrentState = StreamingDL_Process.StreamingDLCMDType.SDLCMD_Waiting;
                             serialPort1.Write(CreateStreamingWrtie.buf, 0, CreateStreamingWrtie.length + 1);
                             DLstatus = StreamingDL_Process.SDLProgram_status.SDLP_HELLO_RSP;
                             WaitCounter = 0;
-                            StreamingDLResponse_CurrentState = StreamingDL_Process.StreamingDLCMDType.SDLCMD_Waiting;
                         }
                         catch (System.Exception ex)
                         {
@@ -1988,10 +1988,10 @@ namespace GalteTix
                         {
                             //Send Close
                             WriteMessageToFile(StreamingDL_Log_enable, StreamingDL_sw, "[" + ImageName + "]SDLP_CLOSE_Transfered!");
+                            StreamingDLResponse_CurrentState = StreamingDL_Process.StreamingDLCMDType.SDLCMD_Waiting;
                             serialPort1.Write(CreateStreamingWrtie.buf, 0, CreateStreamingWrtie.length + 1);
                             DLstatus = StreamingDL_Process.SDLProgram_status.SDLP_CLOSE_RSP;
                             WaitCounter = 0;
-                            StreamingDLResponse_CurrentState = StreamingDL_Process.StreamingDLCMDType.SDLCMD_Waiting;
                         }
                         catch (System.Exception ex)
                         {
@@ -2029,10 +2029,10 @@ namespace GalteTix
                             StreamingDL_SecurityModePacket(ref CreateStreamingWrtie);
                             //Send Mode
                             WriteMessageToFile(StreamingDL_Log_enable, StreamingDL_sw, "[" + ImageName + "]SDLP_SECURITY_MODE_Transfered!");
+                            StreamingDLResponse_CurrentState = StreamingDL_Process.StreamingDLCMDType.SDLCMD_Waiting;
                             serialPort1.Write(CreateStreamingWrtie.buf, 0, CreateStreamingWrtie.length + 1);
                             DLstatus = StreamingDL_Process.SDLProgram_status.SDLP_SECURITY_RSP;
                             WaitCounter = 0;
-                            StreamingDLResponse_CurrentState = StreamingDL_Process.StreamingDLCMDType.SDLCMD_Waiting;
                         }
                         catch (System.Exception ex)
                         {
@@ -2077,10 +2077,10 @@ namespace GalteTix
                                     StreamingDL_PartitionTablePacket(ref PartitionTableBinaryData, ref CreateStreamingWrtie, Partition_override);
                                     //Send Mode
                                     WriteMessageToFile(StreamingDL_Log_enable, StreamingDL_sw, "[" + ImageName + "]SDLP_PARTITION_TABLE_Transfered!");
+                                    StreamingDLResponse_CurrentState = StreamingDL_Process.StreamingDLCMDType.SDLCMD_Waiting;
                                     serialPort1.Write(CreateStreamingWrtie.buf, 0, CreateStreamingWrtie.length + 1);
                                     DLstatus = StreamingDL_Process.SDLProgram_status.SDLP_PARTITION_TABLE_RSP;
                                     WaitCounter = 0;
-                                    StreamingDLResponse_CurrentState = StreamingDL_Process.StreamingDLCMDType.SDLCMD_Waiting;
                                 }
                                 catch (System.Exception ex)
                                 {
