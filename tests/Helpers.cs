@@ -37,11 +37,7 @@ namespace GalteTix.Tests
 
         public void Dispose()
         {
-            if (!process.HasExited)
-            {
-                Process.Start("kill", "-TERM " + process.Id).WaitForExit();
-                process.WaitForExit(5000);
-            }
+            Helpers.Stop(process);
         }
 
         public static string NewFolder()
@@ -140,6 +136,17 @@ namespace GalteTix.Tests
             var cable = Process.Start("socat", "pty,raw,echo=0,link=" + port + " pty,raw,echo=0,link=" + port + ".other");
             Assert.True(WaitUntil(() => File.Exists(port) && File.Exists(port + ".other"), 5000));
             return cable;
+        }
+
+        /// <summary> Ends a stand-in with TERM, so that it removes its port links
+        /// </summary>
+        public static void Stop(Process process)
+        {
+            if (!process.HasExited)
+            {
+                Process.Start("kill", "-TERM " + process.Id).WaitForExit();
+                process.WaitForExit(5000);
+            }
         }
 
         public static SerialPort OpenPort(string port)

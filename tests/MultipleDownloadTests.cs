@@ -53,7 +53,7 @@ namespace GalteTix.Tests
                 }
                 finally
                 {
-                    silentPort.Kill();
+                    Helpers.Stop(silentPort);
                 }
                 lock (statuses)
                 {

@@ -80,7 +80,7 @@ namespace GalteTix.Tests
             }
             finally
             {
-                cable.Kill();
+                Helpers.Stop(cable);
             }
         }
 
@@ -215,7 +215,7 @@ namespace GalteTix.Tests
             }
             finally
             {
-                cable.Kill();
+                Helpers.Stop(cable);
             }
         }
     }
