@@ -52,12 +52,13 @@ namespace GalteTix
         {
 
             this.InitialAlririoMergeFileIsPass = false;
+            System.IO.FileStream FileStream = null;
             try
             {
                 this.AlririoMergeFileName = FileName;
                 this.AMF_FileOffset = 0;
                 this.FileInfo = new System.IO.FileInfo(FileName);
-                System.IO.FileStream FileStream = this.FileInfo.Open(System.IO.FileMode.Open, System.IO.FileAccess.ReadWrite, System.IO.FileShare.ReadWrite);
+                FileStream = this.FileInfo.Open(System.IO.FileMode.Open, System.IO.FileAccess.ReadWrite, System.IO.FileShare.ReadWrite);
 
                 int AMF_Header_Size = Marshal.SizeOf(this.Static_Header);
                 byte[] AMF_Header_temp = new byte[AMF_Header_Size];
@@ -85,9 +86,6 @@ namespace GalteTix
                         this.AMF_FileList.Add(TempFileInfo);
                     }
 
-                    FileStream.Flush();
-                    FileStream.Close();
-
                 }
 
                 this.InitialAlririoMergeFileIsPass = true;
@@ -96,6 +94,15 @@ namespace GalteTix
             catch (Exception ex)
             {
                 this.ErrorMessage = ex.Message;
+            }
+            finally
+            {
+                // Closed however the header turns out, so the archive is not left open.
+                if (FileStream != null)
+                {
+                    FileStream.Flush();
+                    FileStream.Close();
+                }
             }
 
         }
@@ -390,7 +397,7 @@ namespace GalteTix
                     System.IO.FileStream FileTemp;
 
                     FileTemp = this.FileInfo.Open(FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.Read);
-                    FileTemp.Seek(fileInfo.Address + AMF_FileOffset, System.IO.SeekOrigin.Begin);
+                    FileTemp.Seek(fileInfo.Address, System.IO.SeekOrigin.Begin);
                     Data = new Byte[fileInfo.Length];
                     FileTemp.Read(Data, 0, (int)fileInfo.Length);
                     FileTemp.Close();

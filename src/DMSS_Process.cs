@@ -483,6 +483,8 @@ namespace GalteTix
                 StringBuilder sb = new StringBuilder();
                 IntelHexType HexTemp = new IntelHexType();
                 string test = sr.ReadToEnd();
+                // Closed once read, so a line that fails to parse leaves no file handle open.
+                sr.Close();
                 HexDataTempSplit = test.Split(new string[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
 
                 // Capacity assumes at most 16 data bytes per line, for example 100 lines give 1600
@@ -523,7 +525,6 @@ namespace GalteTix
                 // Cleared so that the next load again takes its first two-byte record as the base
                 // address.
                 GetStartAddressOk = false;
-                sr.Close();
                 return true;
             }
             catch (Exception e)
@@ -585,6 +586,9 @@ namespace GalteTix
                                 }
                             }
                         }
+                        // Cleared as in the folder overload, so the next load takes its own base
+                        // address.
+                        GetStartAddressOk = false;
                         bRetVal = true;
                     }
                     catch (Exception ex)

@@ -106,6 +106,7 @@ namespace GalteTix
         ProgrammingStreamingSingleImageSendOpenMultiImageRSPStatusBack0WriteProtectedFail,
         ProgrammingStreamingSingleImageSendCurrentDataNotFoundInAlririoBin,
         ProgrammingStreamingSingleImageSendCurrentDataToDeviceSerialPortWriteException,
+        ProgrammingStreamingSingleImageSendCurrentDataToDeviceSerialPortReadException,
         ProgrammingStreamingSingleImageSendCurrentDataToDeviceReceiveRSPTimeout,
         ProgrammingStreamingSingleImageSendCloseCMDSerialPortWriteException,
         ProgrammingStreamingSingleImageSendCloseCMDSerialPortReadException,

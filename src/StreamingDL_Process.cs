@@ -829,7 +829,7 @@ namespace GalteTix
                             break;
                         case SDLCMD_Powering_Down:
                             WriteMessageToFile(StreamingDL_Log_enable, StreamingDL_sw, "[StreamingDL]ReceiveResponse SDLCMD_Powering_Down_Rsp!");
-                            StreamingDLResponse_CurrentState = StreamingDLCMDType.SDLCMD_RestoreQcn_Rsp;
+                            StreamingDLResponse_CurrentState = StreamingDLCMDType.SDLCMD_Powering_Down;
                             break;
                         // Unknown opcodes are logged with their bytes and surface as
                         // SDLCMD_Process_error.
@@ -875,6 +875,7 @@ namespace GalteTix
                         else
                         {
                             Thread.Sleep(2);
+                            continue;
                         }
                     }
                     catch (System.Exception ex)
@@ -1431,7 +1432,7 @@ namespace GalteTix
                                         // in the read-exception branch. A partial reply that
                                         // matches no pattern is dropped, and polling continues.
                                         byte[] rsp = new byte[serialport.BytesToRead];
-                                        serialport.Read(rsp, 0, serialport.BytesToRead);
+                                        serialport.Read(rsp, 0, rsp.Length);
                                         if (rsp[1] == 0x1C & rsp[2] == 0x00 & rsp[3] == 0x76 & rsp[4] == 0x33)//'v','3'
                                         {
                                             AMF.ClearFileOffsetToZero();
@@ -1540,7 +1541,7 @@ namespace GalteTix
                                     if (serialport.BytesToRead > 0)
                                     {
                                         byte[] rsp = new byte[serialport.BytesToRead];
-                                        serialport.Read(rsp, 0, serialport.BytesToRead);
+                                        serialport.Read(rsp, 0, rsp.Length);
 
                                         // Byte 1 is the opcode; 0x08 is Block_Written. The address
                                         // in bytes 2 to 5 is little-endian.
@@ -1576,7 +1577,7 @@ namespace GalteTix
                                 catch (System.Exception ex)
                                 {
                                     ErrorMessage = ex.Message;
-                                    ErrorCode = ErrorCodeList.ProgrammingStreamingSingleImageSendOpenMultiImageCMDSerialPortReadException;
+                                    ErrorCode = ErrorCodeList.ProgrammingStreamingSingleImageSendCurrentDataToDeviceSerialPortReadException;
                                     CurrentStep = ProgrammingImages_Procedure_Step.OccuredError;
                                 }
                             }
@@ -1619,7 +1620,7 @@ namespace GalteTix
                                     {
 
                                         byte[] rsp = new byte[serialport.BytesToRead];
-                                        serialport.Read(rsp, 0, serialport.BytesToRead);
+                                        serialport.Read(rsp, 0, rsp.Length);
                                         // Bytes 1 to 3 must match the expected Closed reply
                                         // exactly. Only then is the bar filled to the full length
                                         // and the method marked as succeeded.

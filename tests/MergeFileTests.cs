@@ -94,7 +94,7 @@ namespace GalteTix.Tests
         }
 
         [Fact]
-        public void ReadBytesReadsOnFromWhereItStopped()
+        public void ReadBytesReadsOnFromWhereItStoppedAndReadAllBytesFromTheStart()
         {
             var AMF = new AlririoMergeFile(WriteSampleBin());
             byte[] data;
@@ -106,6 +106,8 @@ namespace GalteTix.Tests
             Assert.Equal(Dbl.Skip(200), data);
             Assert.True(AMF.ReadBytes("dbl.mbn", out data, 100));
             Assert.Empty(data);
+            Assert.True(AMF.ReadAllBytes("dbl.mbn", out data));
+            Assert.Equal(Dbl, data);
             Assert.False(AMF.ReadBytes("amss.mbn", out data, 100));
 
             uint size;

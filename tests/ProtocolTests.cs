@@ -187,7 +187,7 @@ namespace GalteTix.Tests
         /// <summary> The receive loop over a bare cable whose other end the test writes
         /// </summary>
         [Fact]
-        public void ReplyInTwoPiecesIsDecodedAndABadCrcDropped()
+        public void ReplyInTwoPiecesIsDecodedByBothFramersAndABadCrcDropped()
         {
             string port = NewPort();
             var cable = Helpers.StartCable(port);
@@ -198,18 +198,26 @@ namespace GalteTix.Tests
                 var SDL = new StreamingDL_Process(ref host, Helpers.Device(port), null, false, new Semaphore(0, 1), new[] { new AutoResetEvent(false) }, null);
                 byte[] buf = new byte[StreamingDL_Process.StreamingDL_PacketSize * 2];
                 ushort length = 0;
-                var receive = new Thread(() => length = SDL.StreamingDL_Receivepacket(ref buf));
-                receive.IsBackground = true;
-                receive.Start();
-                // Closed with a wrong CRC, then the Opened reply 7E 1C 00 76 33 7E in two pieces
-                other.Write(new byte[] { 0x7E, 0x16, 0xCF, 0x86, 0x7E }, 0, 5);
-                Thread.Sleep(100);
-                other.Write(new byte[] { 0x7E, 0x1C, 0x00 }, 0, 3);
-                Thread.Sleep(100);
-                other.Write(new byte[] { 0x76, 0x33, 0x7E }, 0, 3);
-                Assert.True(receive.Join(5000));
-                Assert.Equal(4, length);
-                Assert.Equal(new byte[] { 0x1C, 0x00, 0x76, 0x33 }, new ArraySegment<byte>(buf, 0, 4));
+                // Each framer: the Opened reply 7E 1C 00 76 33 7E in two pieces; the CRC-checking
+                // one first gets Closed with a wrong CRC
+                var framers = new Func<ushort>[] { () => SDL.StreamingDL_Receivepacket(ref buf), () => SDL.Recevice_packet(ref buf) };
+                foreach (var framer in framers)
+                {
+                    var receive = new Thread(() => length = framer());
+                    receive.IsBackground = true;
+                    receive.Start();
+                    if (framer == framers[0])
+                    {
+                        other.Write(new byte[] { 0x7E, 0x16, 0xCF, 0x86, 0x7E }, 0, 5);
+                        Thread.Sleep(100);
+                    }
+                    other.Write(new byte[] { 0x7E, 0x1C, 0x00 }, 0, 3);
+                    Thread.Sleep(100);
+                    other.Write(new byte[] { 0x76, 0x33, 0x7E }, 0, 3);
+                    Assert.True(receive.Join(5000));
+                    Assert.Equal(4, length);
+                    Assert.Equal(new byte[] { 0x1C, 0x00, 0x76, 0x33 }, new ArraySegment<byte>(buf, 0, 4));
+                }
                 host.Close();
                 other.Close();
             }
