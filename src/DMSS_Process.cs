@@ -388,9 +388,9 @@ namespace GalteTix
                                 // 0x5E becomes 0x7E and 0x7D 0x5D becomes 0x7D.
                                 data = (int)(data ^ ASYNC_HDLC_ESC_MASK);
                             }
-                            // Frames longer than 2048 bytes are dropped, so buf must hold at least
-                            // 2048 bytes or the store below throws on a long frame.
-                            if (len >= 2048)
+                            // Frames of MaxPacketSize bytes or more are dropped, so buf must hold at
+                            // least MaxPacketSize bytes or the store below throws on a long frame.
+                            if (len >= MaxPacketSize)
                             {
                                 WriteMessageToFile(DMSS_Log_enable, DMSS_sw, "[DMSS_ERR]Receive_packet-Too Long packets! Receive_Len=" + len.ToString());
                                 state = HDLC_state.HDLC_HUNT_FOR_FLAG;
@@ -929,7 +929,7 @@ namespace GalteTix
 
             int Response_counter = 0;
             ushort Send_DataLength = 0;
-            pkt_buffer pkt = new pkt_buffer(2048);
+            pkt_buffer pkt = new pkt_buffer(MaxPacketSize);
             int AckTime = 0;
             int RetryCount = 0;
             int GoWaitCount = 10;
@@ -966,7 +966,7 @@ namespace GalteTix
                         Send_DataLength = Recevice_PacketSize;
                         // Same chunking: 1024 bytes until fewer remain, then the remainder, ending
                         // with a zero-length write once the counter reaches the end.
-                        if ((HEXFILE_DATA_COUNT - Response_counter) < 1024) Send_DataLength = (ushort)(HEXFILE_DATA_COUNT - Response_counter);
+                        if ((HEXFILE_DATA_COUNT - Response_counter) < Recevice_PacketSize) Send_DataLength = (ushort)(HEXFILE_DATA_COUNT - Response_counter);
                         WriteMessageToFile(DMSS_Log_enable, DMSS_sw, "DeviceResponse.TRANS! Count=" + Response_counter.ToString() + "/" + HEXFILE_DATA_COUNT.ToString());
                         Write32bitCommandPacket(ref pkt, (uint)(DeviceRamStartAddress + Response_counter), Send_DataLength, ref HEXFILE_DATA, (uint)Response_counter);
                         try

@@ -1433,7 +1433,7 @@ namespace GalteTix
                                         // matches no pattern is dropped, and polling continues.
                                         byte[] rsp = new byte[serialport.BytesToRead];
                                         serialport.Read(rsp, 0, rsp.Length);
-                                        if (rsp[1] == 0x1C & rsp[2] == 0x00 & rsp[3] == 0x76 & rsp[4] == 0x33)//'v','3'
+                                        if (rsp[1] == SDLCMD_Opened_Multi_Image & rsp[2] == 0x00 & rsp[3] == 0x76 & rsp[4] == 0x33)//'v','3'
                                         {
                                             AMF.ClearFileOffsetToZero();
                                             FileWritedOffset = 0;
@@ -1443,27 +1443,27 @@ namespace GalteTix
                                             // pass.
                                             break;
                                         }
-                                        else if (rsp[1] == 0x1C & rsp[2] == 0x01 & rsp[3] == 0xFF & rsp[4] == 0x22)
+                                        else if (rsp[1] == SDLCMD_Opened_Multi_Image & rsp[2] == 0x01 & rsp[3] == 0xFF & rsp[4] == 0x22)
                                         {
                                             ErrorCode = ErrorCodeList.ProgrammingStreamingSingleImageSendOpenMultiImageRSPStatusPayloadLengthExceededFail;
                                             CurrentStep = ProgrammingImages_Procedure_Step.OccuredError;
                                         }
-                                        else if (rsp[1] == 0x1C & rsp[2] == 0x02 & rsp[3] == 0x64 & rsp[4] == 0x10)
+                                        else if (rsp[1] == SDLCMD_Opened_Multi_Image & rsp[2] == 0x02 & rsp[3] == 0x64 & rsp[4] == 0x10)
                                         {
                                             ErrorCode = ErrorCodeList.ProgrammingStreamingSingleImageSendOpenMultiImageRSPStatusNoPayloadExpectedFail;
                                             CurrentStep = ProgrammingImages_Procedure_Step.OccuredError;
                                         }
-                                        else if (rsp[1] == 0x1C & rsp[2] == 0x03 & rsp[3] == 0xED & rsp[4] == 0x01)
+                                        else if (rsp[1] == SDLCMD_Opened_Multi_Image & rsp[2] == 0x03 & rsp[3] == 0xED & rsp[4] == 0x01)
                                         {
                                             ErrorCode = ErrorCodeList.ProgrammingStreamingSingleImageSendOpenMultiImageRSPStatusPayloadRequiredFail;
                                             CurrentStep = ProgrammingImages_Procedure_Step.OccuredError;
                                         }
-                                        else if (rsp[1] == 0x1C & rsp[2] == 0x04 & rsp[3] == 0x52 & rsp[4] == 0x75)//'R','u'
+                                        else if (rsp[1] == SDLCMD_Opened_Multi_Image & rsp[2] == 0x04 & rsp[3] == 0x52 & rsp[4] == 0x75)//'R','u'
                                         {
                                             ErrorCode = ErrorCodeList.ProgrammingStreamingSingleImageSendOpenMultiImageRSPStatusBack0WriteProtectedFail;
                                             CurrentStep = ProgrammingImages_Procedure_Step.OccuredError;
                                         }
-                                        else if (rsp[1] == 0x1C)
+                                        else if (rsp[1] == SDLCMD_Opened_Multi_Image)
                                         {
                                             ErrorCode = ErrorCodeList.ProgrammingStreamingSingleImageSendOpenMultiImageRSPStatusNotSupport;
                                             CurrentStep = ProgrammingImages_Procedure_Step.OccuredError;
@@ -1543,9 +1543,9 @@ namespace GalteTix
                                         byte[] rsp = new byte[serialport.BytesToRead];
                                         serialport.Read(rsp, 0, rsp.Length);
 
-                                        // Byte 1 is the opcode; 0x08 is Block_Written. The address
-                                        // in bytes 2 to 5 is little-endian.
-                                        if (rsp[1] == 0x08)
+                                        // Byte 1 is the opcode; the address in bytes 2 to 5 is
+                                        // little-endian.
+                                        if (rsp[1] == SDLCMD_Block_Written)
                                         {
                                             int RecvDataTemp = 0;
                                             RecvDataTemp = rsp[5] & 0x00FF;
@@ -1624,7 +1624,7 @@ namespace GalteTix
                                         // Bytes 1 to 3 must match the expected Closed reply
                                         // exactly. Only then is the bar filled to the full length
                                         // and the method marked as succeeded.
-                                        if (rsp[1] == 0x16 & rsp[2] == 0xCF & rsp[3] == 0x85)
+                                        if (rsp[1] == SDLCMD_Closed & rsp[2] == 0xCF & rsp[3] == 0x85)
                                         {
                                             UIProgressBarValue((int)CurrentDownloadingImageLength);
                                             UIPercentageSetText(CurrentDownloadingImageLength.ToString());
