@@ -386,7 +386,7 @@ namespace GalteTix
                                 }
                                 // An escaped byte is restored by XOR with 0x20, for example 0x7D
                                 // 0x5E becomes 0x7E and 0x7D 0x5D becomes 0x7D.
-                                data = (int)(data ^ ASYNC_HDLC_ESC_MASK);
+                                data ^= ASYNC_HDLC_ESC_MASK;
                             }
                             // Frames of MaxPacketSize bytes or more are dropped, so buf must hold at
                             // least MaxPacketSize bytes or the store below throws on a long frame.
@@ -396,7 +396,7 @@ namespace GalteTix
                                 state = HDLC_state.HDLC_HUNT_FOR_FLAG;
                                 break;
                             }
-                            buf[len++] = ((byte)data);
+                            buf[len++] = (byte)data;
                             crc.CRC_16_L_STEP((byte)data);
                             break;
                         default:
@@ -746,8 +746,8 @@ namespace GalteTix
                                     {
                                         // The Go packet is written twice back to back; pkt.length
                                         // + 1 bytes are sent from the start of the buffer.
-                                        serialPort1.Write(pkt.buf, 0, (int)(pkt.length + 1));
-                                        serialPort1.Write(pkt.buf, 0, (int)(pkt.length + 1));
+                                        serialPort1.Write(pkt.buf, 0, pkt.length + 1);
+                                        serialPort1.Write(pkt.buf, 0, pkt.length + 1);
                                         HexReceive_enable = false;
                                         HexTransfer_enable = false;
                                         UIProgressBarValue(HEXFILE_DATA.Length);
@@ -807,7 +807,7 @@ namespace GalteTix
                             {
                                 if (serialPort1.IsOpen == false)
                                     serialPort1.Open();
-                                serialPort1.Write(pkt.buf, 0, (int)(pkt.length + 1));
+                                serialPort1.Write(pkt.buf, 0, pkt.length + 1);
                                 WaitforResponse = DeviceResponse.WAIT_ACK;
                             }
                             catch (Exception ex)
@@ -858,8 +858,8 @@ namespace GalteTix
                                 {
                                     if (serialPort1.IsOpen == false)
                                         serialPort1.Open();
-                                    serialPort1.Write(pkt.buf, 0, (int)(pkt.length + 1));
-                                    serialPort1.Write(pkt.buf, 0, (int)(pkt.length + 1));
+                                    serialPort1.Write(pkt.buf, 0, pkt.length + 1);
+                                    serialPort1.Write(pkt.buf, 0, pkt.length + 1);
                                     WriteMessageToFile(DMSS_Log_enable, DMSS_sw, "[DMSS]Go COMMAND~~OK");
                                     serialPort1.Close();
                                     HexReceive_enable = false;
@@ -972,9 +972,9 @@ namespace GalteTix
                         try
                         {
                             serialPort1.WriteTimeout = 5000;
-                            serialPort1.Write(pkt.buf, 0, (int)(pkt.length + 1));
+                            serialPort1.Write(pkt.buf, 0, pkt.length + 1);
                             // Each write packet is sent twice in a row.
-                            serialPort1.Write(pkt.buf, 0, (int)(pkt.length + 1));
+                            serialPort1.Write(pkt.buf, 0, pkt.length + 1);
                             op_step = TransferDownloader_Procedure_Step.ReceiveAck;
                         }
                         catch (Exception ex)
@@ -1070,8 +1070,8 @@ namespace GalteTix
                         }
                         try
                         {
-                            serialPort1.Write(pkt.buf, 0, (int)(pkt.length + 1));
-                            serialPort1.Write(pkt.buf, 0, (int)(pkt.length + 1));
+                            serialPort1.Write(pkt.buf, 0, pkt.length + 1);
+                            serialPort1.Write(pkt.buf, 0, pkt.length + 1);
                             // The port is closed right after Go, so success here means the writes
                             // completed, not that the device answered.
                             serialPort1.Close();

@@ -71,7 +71,7 @@ namespace GalteTix
         /// Expected CRC register value after the CRC is run over the payload and its own trailing 2
         /// CRC bytes. Any other value means the frame was corrupted.
         /// </summary>
-        public const int CRC_16_L_OK_NEG = (0xF0B8);
+        public const int CRC_16_L_OK_NEG = 0xF0B8;
 
         #region DevideInfo
         private StaticInformation.DeviceInfoInput device;
@@ -263,7 +263,7 @@ namespace GalteTix
                 double val = -1;
                 if (double.TryParse(text, out val))
                 {
-                    val = (double)(val / device.UI.DownloadingProgress.Maximum);
+                    val /= device.UI.DownloadingProgress.Maximum;
                     val *= 100;
                 }
 
@@ -708,7 +708,7 @@ namespace GalteTix
             int buf_size = (int)PacketSize;
             byte[] buf = new byte[buf_size];
             uint status;
-            pkt_buffer CreateStreamingWrtie = new pkt_buffer((int)buf_size * 2);
+            pkt_buffer CreateStreamingWrtie = new pkt_buffer(buf_size * 2);
             int RecvDataTemp = 0;
             while (SDL_Receive_enable)
             {
@@ -722,7 +722,7 @@ namespace GalteTix
                 // is dispatched, and the while condition then ends the thread.
                 if (status != 0)
                 {
-                    switch ((buf)[0])
+                    switch (buf[0])
                     {
                         case SDLCMD_Error:
                             RecvDataTemp = 0;
@@ -834,7 +834,7 @@ namespace GalteTix
                         // Unknown opcodes are logged with their bytes and surface as
                         // SDLCMD_Process_error.
                         default:
-                            WriteMessageToFile(StreamingDL_Log_enable, StreamingDL_sw, "[StreamingDL]ReceiveResponse CMD Not Found=" + (buf)[0].ToString() + "<" + FromASCIIByteArray(buf) + ">");
+                            WriteMessageToFile(StreamingDL_Log_enable, StreamingDL_sw, "[StreamingDL]ReceiveResponse CMD Not Found=" + buf[0].ToString() + "<" + FromASCIIByteArray(buf) + ">");
                             StreamingDLResponse_CurrentState = StreamingDLCMDType.SDLCMD_Process_error;
                             break;
                     }
@@ -926,7 +926,7 @@ namespace GalteTix
 
                             // The check happens before the store and uses >, so one byte past 2 ×
                             // 7172 can be stored.
-                            if (rx_len > ((StreamingDL_PacketSize * 2)))
+                            if (rx_len > StreamingDL_PacketSize * 2)
                             {
                                 System.Windows.Forms.MessageBox.Show("buffer too full");
                                 hdlc_state = StreamingDL_Process.HDLC_state.HDLC_HUNT_FOR_FLAG;
@@ -965,7 +965,7 @@ namespace GalteTix
                     data = new byte[fileStream.Length];
                     using (System.IO.BinaryReader binaryFile = new System.IO.BinaryReader(fileStream))
                     {
-                        data = binaryFile.ReadBytes((int)(binaryFile.BaseStream.Length));
+                        data = binaryFile.ReadBytes((int)binaryFile.BaseStream.Length);
                         binaryFile.Close();
                     }
                     fileStream.Close();
@@ -1008,7 +1008,7 @@ namespace GalteTix
                 System.IO.FileStream fileStream = new System.IO.FileStream(ImageFolder + @"\" + ImageName, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.Read);
                 using (System.IO.BinaryReader binaryFile = new System.IO.BinaryReader(fileStream))
                 {
-                    CountDataLen = (int)(binaryFile.BaseStream.Length);
+                    CountDataLen = (int)binaryFile.BaseStream.Length;
                     DLstatus = StreamingDL_Process.SDLProgram_status.SDLP_WAIT;
                     while (DLstatus != StreamingDL_Process.SDLProgram_status.SDLP_EXIT)
                     {
