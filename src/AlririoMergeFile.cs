@@ -121,15 +121,13 @@ namespace GalteTix
         /// </summary>
         private string byte2string(byte[] data, int offset, int size)
         {
-            string str = Encoding.ASCII.GetString(data, offset, size).Replace("\0", "");
-            return str;
+            return Encoding.ASCII.GetString(data, offset, size).Replace("\0", "");
         }
         /// <summary> Byte[] change to Hex
         /// </summary>
         private string ByteArray2HexString(byte[] data, int offset, int size)
         {
-            string str = BitConverter.ToString(data, offset, size).Replace("-", string.Empty);
-            return str;
+            return BitConverter.ToString(data, offset, size).Replace("-", string.Empty);
         }
 
         public bool CheckFileSecurityKey()
@@ -246,8 +244,6 @@ namespace GalteTix
 
         public bool ExtractingAllFiles(string StoreFilePath)
         {
-            bool Success = false;
-            int ReadLength = 0;
             System.IO.FileStream FileTemp = this.FileInfo.Open(FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.Read);
 
             string ExtractionFolder = GetExtractionFolder(StoreFilePath);
@@ -266,7 +262,7 @@ namespace GalteTix
                 FileTemp.Seek(fileInfo.Address, System.IO.SeekOrigin.Begin);
 
                 byte[] FileB = new byte[fileInfo.Length];
-                ReadLength = FileTemp.Read(FileB, 0, (int)fileInfo.Length);
+                FileTemp.Read(FileB, 0, (int)fileInfo.Length);
 
 
                 outfileWriter.Write(FileB, 0, FileB.Length);
@@ -275,9 +271,8 @@ namespace GalteTix
 
             }
             FileTemp.Close();
-            Success = true;
 
-            return Success;
+            return true;
         }
 
         /// <summary> Folder that the extracted files are written into
@@ -416,21 +411,20 @@ namespace GalteTix
         public bool GetFileSize(string FileName, out UInt32 FileSize)
         {
             bool FindFile = false;
-            UInt32 GetFileSize = 0;
+            FileSize = 0;
             foreach (AMF_FileInfo fileInfo in AMF_FileList)
             {
                 if (fileInfo.Filename.ToUpper() == FileName.ToUpper())
                 {
                     if (fileInfo.Length != 0)
                     {
-                        GetFileSize = fileInfo.Length;
+                        FileSize = fileInfo.Length;
                         FindFile = true;
                     }
                     break;
                 }
             }
 
-            FileSize = GetFileSize;
             return FindFile;
         }
 

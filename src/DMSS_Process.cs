@@ -268,9 +268,7 @@ namespace GalteTix
 
         public static String FromASCIIByteArray(byte[] characters)
         {
-            System.Text.ASCIIEncoding encoding = new System.Text.ASCIIEncoding();
-            string constructedString = encoding.GetString(characters);
-            return constructedString;
+            return Encoding.ASCII.GetString(characters);
         }
 
         //DMSS...
@@ -430,7 +428,6 @@ namespace GalteTix
 
             while (HexReceive_enable == true)
             {
-                ReceiveLength = 0;
                 Array.Clear(Receive_Pkt, 0, Receive_Pkt.Length);
                 ReceiveLength = Recevice_packet_new(ref Receive_Pkt);
 
@@ -453,7 +450,6 @@ namespace GalteTix
                             }
                             break;
                         case CMD_NAK:
-                            ERROR_CODE = 0;
                             // The NAK error code is big-endian, for example bytes 0x00 0x05 give
                             // 5.
                             ERROR_CODE = Receive_Pkt[1] << 8;
@@ -480,7 +476,6 @@ namespace GalteTix
             try
             {
                 StreamReader sr = new StreamReader(ImageFolder + "\\NPRG8650.hex");
-                StringBuilder sb = new StringBuilder();
                 IntelHexType HexTemp = new IntelHexType();
                 string test = sr.ReadToEnd();
                 // Closed once read, so a line that fails to parse leaves no file handle open.
@@ -513,7 +508,6 @@ namespace GalteTix
                     {
                         if (GetStartAddressOk == false)
                         {
-                            DeviceRamStartAddress = 0;
                             DeviceRamStartAddress = (uint)HexTemp.Data[0] << 24;
                             DeviceRamStartAddress += (uint)HexTemp.Data[1] << 16;
                             GoStartAddress = DeviceRamStartAddress;
@@ -540,7 +534,6 @@ namespace GalteTix
             bool bRetVal = false;
 
             //Variables
-            StringBuilder sb = new StringBuilder();
             IntelHexType HexTemp = new IntelHexType();
             string sHEX_Data = null;
             byte[] byteStream = null;
@@ -577,7 +570,6 @@ namespace GalteTix
                             {
                                 if (GetStartAddressOk == false)
                                 {
-                                    DeviceRamStartAddress = 0;
                                     DeviceRamStartAddress = (uint)HexTemp.Data[0] << 24;
                                     DeviceRamStartAddress += (uint)HexTemp.Data[1] << 16;
                                     GoStartAddress = DeviceRamStartAddress;

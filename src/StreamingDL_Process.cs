@@ -480,14 +480,10 @@ namespace GalteTix
         {
             pkt.start_building_packet();
             pkt.add_byte_to_packet(SDLCMD_Stream_Write);
-            byte A2 = (byte)(Startaddress & 0x000000ff);
-            byte A3 = (byte)((Startaddress & 0x0000ff00) >> 8);
-            byte A4 = (byte)((Startaddress & 0x00ff0000) >> 16);
-            byte A5 = (byte)((Startaddress & 0xff000000) >> 24);
-            pkt.add_byte_to_packet(A2);
-            pkt.add_byte_to_packet(A3);
-            pkt.add_byte_to_packet(A4);
-            pkt.add_byte_to_packet(A5);
+            pkt.add_byte_to_packet((byte)(Startaddress & 0x000000ff));
+            pkt.add_byte_to_packet((byte)((Startaddress & 0x0000ff00) >> 8));
+            pkt.add_byte_to_packet((byte)((Startaddress & 0x00ff0000) >> 16));
+            pkt.add_byte_to_packet((byte)((Startaddress & 0xff000000) >> 24));
             for (int i = 0; i < Size; i++)
             {
                 pkt.add_byte_to_packet(sourceData[i]);
@@ -518,9 +514,7 @@ namespace GalteTix
         /// </summary>
         public static string FromASCIIByteArray(byte[] characters)
         {
-            System.Text.ASCIIEncoding encoding = new System.Text.ASCIIEncoding();
-            string constructedString = encoding.GetString(characters);
-            return (constructedString);
+            return System.Text.Encoding.ASCII.GetString(characters);
         }
         /// <summary>
         /// Blocks until one complete frame passes the length and CRC checks, then returns its
@@ -534,7 +528,6 @@ namespace GalteTix
             StreamingDL_Receive_packet_life = true;
             int rx_char = 0;
             ushort rx_len = 0;
-            ushort crc_rx_calc = 0;
 
             StreamingDL_Process.HDLC_state hdlc_state;
             crc_16 Crc16 = new crc_16();
@@ -712,7 +705,6 @@ namespace GalteTix
             int RecvDataTemp = 0;
             while (SDL_Receive_enable)
             {
-                status = 0;
                 // The buffer is zeroed before each read so a shorter frame does not carry tail
                 // bytes from the previous one into the logged text.
                 Array.Clear(buf, 0, buf.Length);
@@ -725,7 +717,6 @@ namespace GalteTix
                     switch (buf[0])
                     {
                         case SDLCMD_Error:
-                            RecvDataTemp = 0;
                             // Bytes 1 to 4 form a 32-bit little-endian value. For example, 0D 00
                             // 1C 00 00 gives 0x00001C00 = 7168.
                             RecvDataTemp = buf[4];
@@ -785,7 +776,6 @@ namespace GalteTix
                             // Address of the block the device just wrote, as a 32-bit
                             // little-endian value in bytes 1 to 4. It drives the progress bar, so
                             // it has to stay within the maximum set from the image size.
-                            RecvDataTemp = 0;
                             RecvDataTemp = buf[4];
                             RecvDataTemp = (RecvDataTemp << 8) + buf[3];
                             RecvDataTemp = (RecvDataTemp << 8) + buf[2];
@@ -854,7 +844,6 @@ namespace GalteTix
         {
             int rx_char = 0;
             ushort rx_len = 0;
-            ushort crc_rx_calc = 0;
             StreamingDL_Process.HDLC_state hdlc_state;
             hdlc_state = StreamingDL_Process.HDLC_state.HDLC_HUNT_FOR_FLAG;
             while (hdlc_state != StreamingDL_Process.HDLC_state.HDLC_PACKET_REVD)
@@ -890,7 +879,6 @@ namespace GalteTix
                             {
                                 hdlc_state = StreamingDL_Process.HDLC_state.HDLC_GATHER;
                                 rx_len = 0;
-                                crc_rx_calc = CRC_16_L_SEED;
                             }
                             break;
                         case StreamingDL_Process.HDLC_state.HDLC_GATHER: // Aggregating packet.
@@ -998,7 +986,6 @@ namespace GalteTix
             pkt_buffer CreateStreamingWrtie = new pkt_buffer(WritePacketSize * 2);
             StreamingDL_Process.SDLProgram_status DLstatus = StreamingDL_Process.SDLProgram_status.SDLP_WAIT;
             int WaitCounter = 0;
-            int block_size = WritePacketSize;
             bool Result = false;
             int CountDataLen = 0;
             int FileOffset = 0;
@@ -1547,8 +1534,7 @@ namespace GalteTix
                                         // little-endian.
                                         if (rsp[1] == SDLCMD_Block_Written)
                                         {
-                                            int RecvDataTemp = 0;
-                                            RecvDataTemp = rsp[5] & 0x00FF;
+                                            int RecvDataTemp = rsp[5] & 0x00FF;
                                             RecvDataTemp = (RecvDataTemp << 8) + rsp[4];
                                             RecvDataTemp = (RecvDataTemp << 8) + rsp[3];
                                             RecvDataTemp = (RecvDataTemp << 8) + rsp[2];
@@ -1662,7 +1648,6 @@ namespace GalteTix
             pkt_buffer CreateStreamingWrtie = new pkt_buffer(WritePacketSize * 2);
             StreamingDL_Process.SDLProgram_status DLstatus = StreamingDL_Process.SDLProgram_status.SDLP_WAIT;
             int WaitCounter = 0;
-            int block_size = WritePacketSize;
             bool Result = false;
             {
                 DLstatus = StreamingDL_Process.SDLProgram_status.SDLP_WAIT;
@@ -1918,7 +1903,6 @@ namespace GalteTix
             StreamingDL_Process.SDLProgram_status DLstatus = StreamingDL_Process.SDLProgram_status.SDLP_WAIT;
             int WaitCounter = 0;
             int TryCounter = 0;
-            int block_size = WritePacketSize;
             bool Result = false;
             IsDifferentPartition = false;
             CheckPartitionStatusIsSuccess = false;
