@@ -477,10 +477,10 @@ namespace GalteTix
             {
                 StreamReader sr = new StreamReader(ImageFolder + "\\NPRG8650.hex");
                 IntelHexType HexTemp = new IntelHexType();
-                string test = sr.ReadToEnd();
+                string sHEX_Data = sr.ReadToEnd();
                 // Closed once read, so a line that fails to parse leaves no file handle open.
                 sr.Close();
-                HexDataTempSplit = test.Split(new string[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
+                HexDataTempSplit = sHEX_Data.Split(new string[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
 
                 // Capacity assumes at most 16 data bytes per line, for example 100 lines give 1600
                 // bytes; a longer data record indexes past the end and lands in the catch.
@@ -617,26 +617,26 @@ namespace GalteTix
 
         public IntelHexType StringToIntelHexFormat(string StringData)
         {
-            IntelHexType HexTyep = new IntelHexType();
+            IntelHexType HexType = new IntelHexType();
             int i = 0;
             byte _RecLen = 0;
             // Fixed field positions: ':' at 0, length at 1..2, offset at 3..6, type at 7..8, then
             // data, then checksum. For ":10010000..." the length is 0x10, so 16 data bytes.
             _RecLen = Byte.Parse(StringData.Substring(1, 2), System.Globalization.NumberStyles.HexNumber);
 
-            HexTyep.Data = new byte[_RecLen];
-            HexTyep.RecLen = _RecLen;
-            HexTyep.RecordMark = Char.Parse(StringData.Substring(0, 1));
-            HexTyep.LoadOffset = UInt16.Parse(StringData.Substring(3, 4), System.Globalization.NumberStyles.HexNumber);
-            HexTyep.RecTyp = Byte.Parse(StringData.Substring(7, 2), System.Globalization.NumberStyles.HexNumber);
+            HexType.Data = new byte[_RecLen];
+            HexType.RecLen = _RecLen;
+            HexType.RecordMark = Char.Parse(StringData.Substring(0, 1));
+            HexType.LoadOffset = UInt16.Parse(StringData.Substring(3, 4), System.Globalization.NumberStyles.HexNumber);
+            HexType.RecTyp = Byte.Parse(StringData.Substring(7, 2), System.Globalization.NumberStyles.HexNumber);
 
             for (i = 0; i < _RecLen; i++)
             {
-                HexTyep.Data[i] = Byte.Parse(StringData.Substring((9 + (i * 2)), 2), System.Globalization.NumberStyles.HexNumber);
+                HexType.Data[i] = Byte.Parse(StringData.Substring((9 + (i * 2)), 2), System.Globalization.NumberStyles.HexNumber);
             }
             // The checksum is stored but never compared against the data here.
-            HexTyep.CheckSum = Byte.Parse(StringData.Substring((9 + (_RecLen * 2)), 2), System.Globalization.NumberStyles.HexNumber);
-            return HexTyep;
+            HexType.CheckSum = Byte.Parse(StringData.Substring((9 + (_RecLen * 2)), 2), System.Globalization.NumberStyles.HexNumber);
+            return HexType;
         }
 
         public struct IntelHexType
@@ -696,7 +696,7 @@ namespace GalteTix
             DeviceResponse WaitforResponse = DeviceResponse.TRANS;
             ushort Send_DataLength = Recevice_PacketSize;
             int Response_counter = 0;
-            ushort AckDelay = 0;
+            ushort Chunk_DataLength = 0;
             int R_COUNTER = 0;
 
             #region TX_NPRG
@@ -760,8 +760,8 @@ namespace GalteTix
                                 else
                                 {
                                     // Advances by the size of the chunk just acknowledged;
-                                    // AckDelay is set in TRANS before each send.
-                                    Response_counter += AckDelay;
+                                    // Chunk_DataLength is set in TRANS before each send.
+                                    Response_counter += Chunk_DataLength;
                                 }
                             }
                             else
@@ -781,20 +781,20 @@ namespace GalteTix
                             }
                             break;
                         case DeviceResponse.TRANS:
-                            AckDelay = Send_DataLength;
+                            Chunk_DataLength = Send_DataLength;
 
                             // The counter never passes HEXFILE_DATA_COUNT, so this unsigned
                             // subtraction does not wrap; the last chunk is shortened to what is
                             // left.
                             if ((HEXFILE_DATA_COUNT - Response_counter) < Send_DataLength)
-                                AckDelay = (ushort)(HEXFILE_DATA_COUNT - Response_counter);
+                                Chunk_DataLength = (ushort)(HEXFILE_DATA_COUNT - Response_counter);
 
                             WriteMessageToFile(DMSS_Log_enable, DMSS_sw, "DeviceResponse.TRANS! Count=" + Response_counter.ToString() + "/" + HEXFILE_DATA_COUNT.ToString());
 
                             // A 20-second write timeout; a write that fails or times out ends the
                             // transfer and closes the port.
                             serialPort1.WriteTimeout = 20000; //Write Time-Out 20 seconds...
-                            Write32bitCommandPacket(ref pkt, (uint)(DeviceRamStartAddress + Response_counter), AckDelay, ref HEXFILE_DATA, (uint)Response_counter);
+                            Write32bitCommandPacket(ref pkt, (uint)(DeviceRamStartAddress + Response_counter), Chunk_DataLength, ref HEXFILE_DATA, (uint)Response_counter);
                             try
                             {
                                 if (serialPort1.IsOpen == false)

@@ -701,7 +701,6 @@ namespace GalteTix
             int buf_size = (int)PacketSize;
             byte[] buf = new byte[buf_size];
             uint status;
-            pkt_buffer CreateStreamingWrtie = new pkt_buffer(buf_size * 2);
             int RecvDataTemp = 0;
             while (SDL_Receive_enable)
             {
@@ -983,7 +982,7 @@ namespace GalteTix
             WriteMessageToFile(StreamingDL_Log_enable, StreamingDL_sw, "Programmimg...[" + ImageName + "]...START!");
             // Sized for twice the payload so that a block which needs escaping throughout still
             // fits.
-            pkt_buffer CreateStreamingWrtie = new pkt_buffer(WritePacketSize * 2);
+            pkt_buffer pkt = new pkt_buffer(WritePacketSize * 2);
             StreamingDL_Process.SDLProgram_status DLstatus = StreamingDL_Process.SDLProgram_status.SDLP_WAIT;
             int WaitCounter = 0;
             bool Result = false;
@@ -1014,12 +1013,12 @@ namespace GalteTix
                                 {
                                     //Send Hello
                                     WriteMessageToFile(StreamingDL_Log_enable, StreamingDL_sw, "[" + ImageName + "]SDLP_HELLO_Transfered!");
-                                    StreamingDL_HelloPacket(ref CreateStreamingWrtie);
+                                    StreamingDL_HelloPacket(ref pkt);
                                     // The packet is sent as buf from index 0 for length + 1 bytes,
                                     // as pkt_buffer builds it. Every send in this file follows the
                                     // same convention.
                                     StreamingDLResponse_CurrentState = StreamingDL_Process.StreamingDLCMDType.SDLCMD_Waiting;
-                                    serialPort1.Write(CreateStreamingWrtie.buf, 0, CreateStreamingWrtie.length + 1);
+                                    serialPort1.Write(pkt.buf, 0, pkt.length + 1);
                                     DLstatus = StreamingDL_Process.SDLProgram_status.SDLP_HELLO_RSP;
                                     WaitCounter = 0;
                                 }
@@ -1051,13 +1050,13 @@ namespace GalteTix
                                 }
                                 break;
                             case StreamingDL_Process.SDLProgram_status.SDLP_CLOSE:
-                                StreamingDL_ClosePacket(ref CreateStreamingWrtie);
+                                StreamingDL_ClosePacket(ref pkt);
                                 try
                                 {
                                     //Send Close
                                     WriteMessageToFile(StreamingDL_Log_enable, StreamingDL_sw, "[" + ImageName + "]SDLP_CLOSE_Transfered!");
                                     StreamingDLResponse_CurrentState = StreamingDL_Process.StreamingDLCMDType.SDLCMD_Waiting;
-                                    serialPort1.Write(CreateStreamingWrtie.buf, 0, CreateStreamingWrtie.length + 1);
+                                    serialPort1.Write(pkt.buf, 0, pkt.length + 1);
                                     DLstatus = StreamingDL_Process.SDLProgram_status.SDLP_CLOSE_RSP;
                                     WaitCounter = 0;
                                 }
@@ -1095,11 +1094,11 @@ namespace GalteTix
                             case StreamingDL_Process.SDLProgram_status.SDLP_SECURITY_MODE:
                                 try
                                 {
-                                    StreamingDL_SecurityModePacket(ref CreateStreamingWrtie);
+                                    StreamingDL_SecurityModePacket(ref pkt);
                                     //Send Mode
                                     WriteMessageToFile(StreamingDL_Log_enable, StreamingDL_sw, "[" + ImageName + "]SDLP_SECURITY_MODE_Transfered!");
                                     StreamingDLResponse_CurrentState = StreamingDL_Process.StreamingDLCMDType.SDLCMD_Waiting;
-                                    serialPort1.Write(CreateStreamingWrtie.buf, 0, CreateStreamingWrtie.length + 1);
+                                    serialPort1.Write(pkt.buf, 0, pkt.length + 1);
                                     DLstatus = StreamingDL_Process.SDLProgram_status.SDLP_SECURITY_RSP;
                                     WaitCounter = 0;
                                 }
@@ -1140,11 +1139,11 @@ namespace GalteTix
                                     {
                                         try
                                         {
-                                            StreamingDL_PartitionTablePacket(ref PartitionTableBinaryData, ref CreateStreamingWrtie, Partition_override);
+                                            StreamingDL_PartitionTablePacket(ref PartitionTableBinaryData, ref pkt, Partition_override);
                                             //Send Mode
                                             WriteMessageToFile(StreamingDL_Log_enable, StreamingDL_sw, "[" + ImageName + "]SDLP_PARTITION_TABLE_Transfered!");
                                             StreamingDLResponse_CurrentState = StreamingDL_Process.StreamingDLCMDType.SDLCMD_Waiting;
-                                            serialPort1.Write(CreateStreamingWrtie.buf, 0, CreateStreamingWrtie.length + 1);
+                                            serialPort1.Write(pkt.buf, 0, pkt.length + 1);
                                             DLstatus = StreamingDL_Process.SDLProgram_status.SDLP_PARTITION_TABLE_RSP;
                                             WaitCounter = 0;
                                         }
@@ -1197,11 +1196,11 @@ namespace GalteTix
                             case StreamingDL_Process.SDLProgram_status.SDLP_OPEN_MULTIIMAGE:
                                 try
                                 {
-                                    StreamingDL_OpenMultiImagePacket(CurrentImage, ref CreateStreamingWrtie);
+                                    StreamingDL_OpenMultiImagePacket(CurrentImage, ref pkt);
                                     //Send mulit packet
                                     WriteMessageToFile(StreamingDL_Log_enable, StreamingDL_sw, "[" + ImageName + "]SDLP_OPEN_MULTIIMAGE_Transfered!");
                                     StreamingDLResponse_CurrentState = StreamingDL_Process.StreamingDLCMDType.SDLCMD_Waiting;
-                                    serialPort1.Write(CreateStreamingWrtie.buf, 0, CreateStreamingWrtie.length + 1);
+                                    serialPort1.Write(pkt.buf, 0, pkt.length + 1);
                                     DLstatus = StreamingDL_Process.SDLProgram_status.SDLP_OPEN_MULTIIMAGE_RSP;
                                     WaitCounter = 0;
                                 }
@@ -1252,9 +1251,9 @@ namespace GalteTix
                                     try
                                     {
                                         serialPort1.WriteTimeout = 20000;
-                                        StreamingDL_StreamWrite(FileOffset, ref ReadData, ReadData.Length, ref CreateStreamingWrtie);
+                                        StreamingDL_StreamWrite(FileOffset, ref ReadData, ReadData.Length, ref pkt);
                                         //Send Data
-                                        serialPort1.Write(CreateStreamingWrtie.buf, 0, CreateStreamingWrtie.length + 1);
+                                        serialPort1.Write(pkt.buf, 0, pkt.length + 1);
                                         StreamingDLResponse_CurrentState = StreamingDL_Process.StreamingDLCMDType.SDLCMD_Waiting;
                                         // Advanced by the bytes actually read, so a short last
                                         // block still leaves FileOffset equal to the file length.
@@ -1322,7 +1321,7 @@ namespace GalteTix
         {
             bool ProgrammingResult = false;
             // The packet buffer holds twice the payload plus 4 bytes for the framing.
-            pkt_buffer CreateStreamingWrtie = new pkt_buffer((WritePacketSize * 2) + 1 + 2 + 1);
+            pkt_buffer pkt = new pkt_buffer((WritePacketSize * 2) + 1 + 2 + 1);
             int WaitCounter = 0;
 
             // Wait budget per request is about 50 polls of 100 ms, roughly 5 s, before it is
@@ -1382,8 +1381,8 @@ namespace GalteTix
                             try
                             {
                                 //Send mulit packet
-                                StreamingDL_OpenMultiImagePacket(CurrentImageCode, ref CreateStreamingWrtie);
-                               serialport.Write(CreateStreamingWrtie.buf, 0, CreateStreamingWrtie.length + 1);
+                                StreamingDL_OpenMultiImagePacket(CurrentImageCode, ref pkt);
+                               serialport.Write(pkt.buf, 0, pkt.length + 1);
                                 CurrentStep = ProgrammingImages_Procedure_Step.ReceviceOpenMultiRSP;
                                 CmdCounter++;
                             }
@@ -1480,8 +1479,8 @@ namespace GalteTix
                                 {
                                     try
                                     {
-                                        StreamingDL_StreamWrite((int)FileWritedOffset, ref ReadData, ReadData.Length, ref CreateStreamingWrtie);
-                                       serialport.Write(CreateStreamingWrtie.buf, 0, CreateStreamingWrtie.length + 1);
+                                        StreamingDL_StreamWrite((int)FileWritedOffset, ref ReadData, ReadData.Length, ref pkt);
+                                       serialport.Write(pkt.buf, 0, pkt.length + 1);
                                         CurrentStep = ProgrammingImages_Procedure_Step.ReveiceCurrentDataRSP;
                                         WaitCounter = 0;
                                         FileWritedOffset += ReadData.Length;
@@ -1573,8 +1572,8 @@ namespace GalteTix
                         {
                             try
                             {
-                                StreamingDL_ClosePacket(ref CreateStreamingWrtie);
-                               serialport.Write(CreateStreamingWrtie.buf, 0, CreateStreamingWrtie.length + 1);
+                                StreamingDL_ClosePacket(ref pkt);
+                               serialport.Write(pkt.buf, 0, pkt.length + 1);
                                 CmdCounter++;
                                 CurrentStep = ProgrammingImages_Procedure_Step.ReceviceCloseImageRSP;
                             }
@@ -1645,7 +1644,7 @@ namespace GalteTix
         public bool ClearImage(string ImageFolder, string ImageName, OpenMultiImageType CurrentImage, int WritePacketSize, bool Partition_override, string PartitionTable)
         {
             WriteMessageToFile(StreamingDL_Log_enable, StreamingDL_sw, "Erasing...[" + ImageName + "]...START!");
-            pkt_buffer CreateStreamingWrtie = new pkt_buffer(WritePacketSize * 2);
+            pkt_buffer pkt = new pkt_buffer(WritePacketSize * 2);
             StreamingDL_Process.SDLProgram_status DLstatus = StreamingDL_Process.SDLProgram_status.SDLP_WAIT;
             int WaitCounter = 0;
             bool Result = false;
@@ -1664,9 +1663,9 @@ namespace GalteTix
                             {
                                 //Send Hello
                                 WriteMessageToFile(StreamingDL_Log_enable, StreamingDL_sw, "[" + ImageName + "]SDLP_HELLO_Transfered!");
-                                StreamingDL_HelloPacket(ref CreateStreamingWrtie);
+                                StreamingDL_HelloPacket(ref pkt);
                                 StreamingDLResponse_CurrentState = StreamingDL_Process.StreamingDLCMDType.SDLCMD_Waiting;
-                                serialPort1.Write(CreateStreamingWrtie.buf, 0, CreateStreamingWrtie.length + 1);
+                                serialPort1.Write(pkt.buf, 0, pkt.length + 1);
                                 DLstatus = StreamingDL_Process.SDLProgram_status.SDLP_HELLO_RSP;
                                 WaitCounter = 0;
                             }
@@ -1695,13 +1694,13 @@ namespace GalteTix
                             }
                             break;
                         case StreamingDL_Process.SDLProgram_status.SDLP_CLOSE:
-                            StreamingDL_ClosePacket(ref CreateStreamingWrtie);
+                            StreamingDL_ClosePacket(ref pkt);
                             try
                             {
                                 //Send Close
                                 WriteMessageToFile(StreamingDL_Log_enable, StreamingDL_sw, "[" + ImageName + "]SDLP_CLOSE_Transfered!");
                                 StreamingDLResponse_CurrentState = StreamingDL_Process.StreamingDLCMDType.SDLCMD_Waiting;
-                                serialPort1.Write(CreateStreamingWrtie.buf, 0, CreateStreamingWrtie.length + 1);
+                                serialPort1.Write(pkt.buf, 0, pkt.length + 1);
                                 DLstatus = StreamingDL_Process.SDLProgram_status.SDLP_CLOSE_RSP;
                                 WaitCounter = 0;
                             }
@@ -1739,11 +1738,11 @@ namespace GalteTix
                         case StreamingDL_Process.SDLProgram_status.SDLP_SECURITY_MODE:
                             try
                             {
-                                StreamingDL_SecurityModePacket(ref CreateStreamingWrtie);
+                                StreamingDL_SecurityModePacket(ref pkt);
                                 //Send Mode
                                 WriteMessageToFile(StreamingDL_Log_enable, StreamingDL_sw, "[" + ImageName + "]SDLP_SECURITY_MODE_Transfered!");
                                 StreamingDLResponse_CurrentState = StreamingDL_Process.StreamingDLCMDType.SDLCMD_Waiting;
-                                serialPort1.Write(CreateStreamingWrtie.buf, 0, CreateStreamingWrtie.length + 1);
+                                serialPort1.Write(pkt.buf, 0, pkt.length + 1);
                                 DLstatus = StreamingDL_Process.SDLProgram_status.SDLP_SECURITY_RSP;
                                 WaitCounter = 0;
                             }
@@ -1780,11 +1779,11 @@ namespace GalteTix
                                 {
                                     try
                                     {
-                                        StreamingDL_PartitionTablePacket(ref PartitionTableBinaryData, ref CreateStreamingWrtie, Partition_override);
+                                        StreamingDL_PartitionTablePacket(ref PartitionTableBinaryData, ref pkt, Partition_override);
                                         //Send Mode
                                         WriteMessageToFile(StreamingDL_Log_enable, StreamingDL_sw, "[" + ImageName + "]SDLP_PARTITION_TABLE_Transfered!");
                                         StreamingDLResponse_CurrentState = StreamingDL_Process.StreamingDLCMDType.SDLCMD_Waiting;
-                                        serialPort1.Write(CreateStreamingWrtie.buf, 0, CreateStreamingWrtie.length + 1);
+                                        serialPort1.Write(pkt.buf, 0, pkt.length + 1);
                                         DLstatus = StreamingDL_Process.SDLProgram_status.SDLP_PARTITION_TABLE_RSP;
                                         WaitCounter = 0;
                                     }
@@ -1837,11 +1836,11 @@ namespace GalteTix
                         case StreamingDL_Process.SDLProgram_status.SDLP_OPEN_MULTIIMAGE:
                             try
                             {
-                                StreamingDL_OpenMultiImagePacket(CurrentImage, ref CreateStreamingWrtie);
+                                StreamingDL_OpenMultiImagePacket(CurrentImage, ref pkt);
                                 //Send mulit packet
                                 WriteMessageToFile(StreamingDL_Log_enable, StreamingDL_sw, "[" + ImageName + "]SDLP_OPEN_MULTIIMAGE_Transfered!");
                                 StreamingDLResponse_CurrentState = StreamingDL_Process.StreamingDLCMDType.SDLCMD_Waiting;
-                                serialPort1.Write(CreateStreamingWrtie.buf, 0, CreateStreamingWrtie.length + 1);
+                                serialPort1.Write(pkt.buf, 0, pkt.length + 1);
                                 DLstatus = StreamingDL_Process.SDLProgram_status.SDLP_OPEN_MULTIIMAGE_RSP;
                                 WaitCounter = 0;
                             }
@@ -1899,7 +1898,7 @@ namespace GalteTix
         public bool CheckPartition(string ImageFolder, string ImageName, int WritePacketSize, bool Partition_override, string PartitionTable,out bool IsDifferentPartition)
         {
             WriteMessageToFile(StreamingDL_Log_enable, StreamingDL_sw, "Check partition...[" + ImageName + "]...START!");
-            pkt_buffer CreateStreamingWrtie = new pkt_buffer(WritePacketSize * 2);
+            pkt_buffer pkt = new pkt_buffer(WritePacketSize * 2);
             StreamingDL_Process.SDLProgram_status DLstatus = StreamingDL_Process.SDLProgram_status.SDLP_WAIT;
             int WaitCounter = 0;
             int TryCounter = 0;
@@ -1927,9 +1926,9 @@ namespace GalteTix
                         {
                             //Send Hello
                             WriteMessageToFile(StreamingDL_Log_enable, StreamingDL_sw, "[" + ImageName + "]SDLP_HELLO_Transfered!");
-                            StreamingDL_HelloPacket(ref CreateStreamingWrtie);
+                            StreamingDL_HelloPacket(ref pkt);
                             StreamingDLResponse_CurrentState = StreamingDL_Process.StreamingDLCMDType.SDLCMD_Waiting;
-                            serialPort1.Write(CreateStreamingWrtie.buf, 0, CreateStreamingWrtie.length + 1);
+                            serialPort1.Write(pkt.buf, 0, pkt.length + 1);
                             DLstatus = StreamingDL_Process.SDLProgram_status.SDLP_HELLO_RSP;
                             WaitCounter = 0;
                         }
@@ -1968,13 +1967,13 @@ namespace GalteTix
                         }
                         break;
                     case StreamingDL_Process.SDLProgram_status.SDLP_CLOSE:
-                        StreamingDL_ClosePacket(ref CreateStreamingWrtie);
+                        StreamingDL_ClosePacket(ref pkt);
                         try
                         {
                             //Send Close
                             WriteMessageToFile(StreamingDL_Log_enable, StreamingDL_sw, "[" + ImageName + "]SDLP_CLOSE_Transfered!");
                             StreamingDLResponse_CurrentState = StreamingDL_Process.StreamingDLCMDType.SDLCMD_Waiting;
-                            serialPort1.Write(CreateStreamingWrtie.buf, 0, CreateStreamingWrtie.length + 1);
+                            serialPort1.Write(pkt.buf, 0, pkt.length + 1);
                             DLstatus = StreamingDL_Process.SDLProgram_status.SDLP_CLOSE_RSP;
                             WaitCounter = 0;
                         }
@@ -2011,11 +2010,11 @@ namespace GalteTix
                     case StreamingDL_Process.SDLProgram_status.SDLP_SECURITY_MODE:
                         try
                         {
-                            StreamingDL_SecurityModePacket(ref CreateStreamingWrtie);
+                            StreamingDL_SecurityModePacket(ref pkt);
                             //Send Mode
                             WriteMessageToFile(StreamingDL_Log_enable, StreamingDL_sw, "[" + ImageName + "]SDLP_SECURITY_MODE_Transfered!");
                             StreamingDLResponse_CurrentState = StreamingDL_Process.StreamingDLCMDType.SDLCMD_Waiting;
-                            serialPort1.Write(CreateStreamingWrtie.buf, 0, CreateStreamingWrtie.length + 1);
+                            serialPort1.Write(pkt.buf, 0, pkt.length + 1);
                             DLstatus = StreamingDL_Process.SDLProgram_status.SDLP_SECURITY_RSP;
                             WaitCounter = 0;
                         }
@@ -2059,11 +2058,11 @@ namespace GalteTix
                                 }
                                 try
                                 {
-                                    StreamingDL_PartitionTablePacket(ref PartitionTableBinaryData, ref CreateStreamingWrtie, Partition_override);
+                                    StreamingDL_PartitionTablePacket(ref PartitionTableBinaryData, ref pkt, Partition_override);
                                     //Send Mode
                                     WriteMessageToFile(StreamingDL_Log_enable, StreamingDL_sw, "[" + ImageName + "]SDLP_PARTITION_TABLE_Transfered!");
                                     StreamingDLResponse_CurrentState = StreamingDL_Process.StreamingDLCMDType.SDLCMD_Waiting;
-                                    serialPort1.Write(CreateStreamingWrtie.buf, 0, CreateStreamingWrtie.length + 1);
+                                    serialPort1.Write(pkt.buf, 0, pkt.length + 1);
                                     DLstatus = StreamingDL_Process.SDLProgram_status.SDLP_PARTITION_TABLE_RSP;
                                     WaitCounter = 0;
                                 }
@@ -2139,7 +2138,7 @@ namespace GalteTix
         {
             string ItemName = Restore ? "RestoreQcn" : "BackupQcn";
             WriteMessageToFile(StreamingDL_Log_enable, StreamingDL_sw, ItemName + "...START!");
-            pkt_buffer CreateStreamingWrtie = new pkt_buffer(StreamingDL_PacketSize);
+            pkt_buffer pkt = new pkt_buffer(StreamingDL_PacketSize);
             StreamingDL_Process.SDLProgram_status DLstatus = StreamingDL_Process.SDLProgram_status.SDLP_WAIT;
             int WaitCounter = 0;
             int TryCounter = 0;
@@ -2157,10 +2156,10 @@ namespace GalteTix
                         {
                             //Send Hello
                             WriteMessageToFile(StreamingDL_Log_enable, StreamingDL_sw, "[" + ItemName + "]SDLP_HELLO_Transfered!");
-                            StreamingDL_HelloPacket(ref CreateStreamingWrtie);
+                            StreamingDL_HelloPacket(ref pkt);
                             // Waiting is set before the write, so that a quick reply is not overwritten.
                             StreamingDLResponse_CurrentState = StreamingDL_Process.StreamingDLCMDType.SDLCMD_Waiting;
-                            serialPort1.Write(CreateStreamingWrtie.buf, 0, CreateStreamingWrtie.length + 1);
+                            serialPort1.Write(pkt.buf, 0, pkt.length + 1);
                             DLstatus = StreamingDL_Process.SDLProgram_status.SDLP_HELLO_RSP;
                             WaitCounter = 0;
                         }
@@ -2201,15 +2200,15 @@ namespace GalteTix
                         {
                             if (Restore)
                             {
-                                StreamingDL_RestoreQcnPacket(ref CreateStreamingWrtie);
+                                StreamingDL_RestoreQcnPacket(ref pkt);
                             }
                             else
                             {
-                                StreamingDL_BackupQcnPacket(ref CreateStreamingWrtie);
+                                StreamingDL_BackupQcnPacket(ref pkt);
                             }
                             WriteMessageToFile(StreamingDL_Log_enable, StreamingDL_sw, "[" + ItemName + "]SDLP_" + ItemName.ToUpper() + "_Transfered!");
                             StreamingDLResponse_CurrentState = StreamingDL_Process.StreamingDLCMDType.SDLCMD_Waiting;
-                            serialPort1.Write(CreateStreamingWrtie.buf, 0, CreateStreamingWrtie.length + 1);
+                            serialPort1.Write(pkt.buf, 0, pkt.length + 1);
                             DLstatus = Restore ? StreamingDL_Process.SDLProgram_status.SDLP_RESTOREQCN_RSP : StreamingDL_Process.SDLProgram_status.SDLP_BACKUPQCN_RSP;
                             WaitCounter = 0;
                         }
