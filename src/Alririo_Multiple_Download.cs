@@ -84,7 +84,6 @@ namespace GalteTix
         private List<string> ProbingList = new List<string>();
         public Alririo_Multiple_Download()
         {
-            // Every control field stays null until this runs.
             this.InitializeComponent();
         }
         /// <summary>
@@ -101,10 +100,6 @@ namespace GalteTix
             }
             base.Dispose(disposing);
         }
-        /// <summary>
-        /// Sizes assume a 6 by 12 font unit; AutoScaleMode.Font rescales them, so a 7 by 14 font
-        /// widens by 7/6 and heightens by 14/12.
-        /// </summary>
         private void InitializeComponent()
         {
             this.components = new System.ComponentModel.Container();

@@ -818,8 +818,6 @@ namespace GalteTix
                                 foreach (StaticInformation.USBDevice_info t in StaticInformation.DownloadingList)
                                 {
 
-                                    // Uses non-short-circuit '&', so all three conditions are
-                                    // evaluated for every listed device.
                                     if ((device.Deviceinfo.USBPortID == t.USBPortID) &
                                         t.IsDLmode &
                                         (t.PlugInCount > 0))

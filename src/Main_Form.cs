@@ -19,10 +19,6 @@ namespace GalteTix
         Alririo_Backup_Restore_NV_Item_Tool = 4
     }
 
-    /// <summary>
-    /// The order of these three ways of finding the firmware image gives their underlying values 0,
-    /// 1 and 2.
-    /// </summary>
     enum GetImageMethod { ViaSFIS, FromCurrentDirectory, ByLocalToSelect }
 
     /// <summary>
@@ -61,10 +57,6 @@ namespace GalteTix
         CheckDeviceIsStreamingModeSendHelloCMDOverRetry,
         CheckDeviceModeError,
         InitializeAlririoMergeFileIsFail,
-        /// <summary>
-        /// The trailing whitespace on this line is harmless, since enum members need only the
-        /// comma.
-        /// </summary>
         CheckAlririoBinSecurityKeyFail,        
         DownloaderFileNotFoundInAlririoBin,
         SendDownloaderToSlowlyTimeout,
@@ -139,10 +131,6 @@ namespace GalteTix
         ExitProcedure
     };
 
-    /// <summary>
-    /// Here OccuredError is 5, while in SendResetAP_Procedure_Step it is 6 and in
-    /// ProgrammingImages_Procedure_Step it is 15.
-    /// </summary>
     enum InitializeImage_Procedure_Step
     {
         CheckActiveSync,
@@ -153,10 +141,6 @@ namespace GalteTix
         OccuredError
     };
 
-    /// <summary>
-    /// Each enum numbers its own steps from 0, so a value only means something together with its
-    /// enum type.
-    /// </summary>
     enum SendResetAP_Procedure_Step
     {
         CheckActiveSyncConnection,
