@@ -127,7 +127,8 @@ namespace GalteTix
         /// </summary>
         private string ByteArray2HexString(byte[] data, int offset, int size)
         {
-            return BitConverter.ToString(data, offset, size).Replace("-", string.Empty);
+            string str = BitConverter.ToString(data, offset, size).Replace("-", string.Empty);
+            return str;
         }
 
         public bool CheckFileSecurityKey()
