@@ -995,7 +995,6 @@ namespace GalteTix
                 using (System.IO.BinaryReader binaryFile = new System.IO.BinaryReader(fileStream))
                 {
                     CountDataLen = (int)binaryFile.BaseStream.Length;
-                    DLstatus = StreamingDL_Process.SDLProgram_status.SDLP_WAIT;
                     while (DLstatus != StreamingDL_Process.SDLProgram_status.SDLP_EXIT)
                     {
                         if (SDL_Transfer_enable == false)
@@ -1649,7 +1648,6 @@ namespace GalteTix
             int WaitCounter = 0;
             bool Result = false;
             {
-                DLstatus = StreamingDL_Process.SDLProgram_status.SDLP_WAIT;
                 while (DLstatus != StreamingDL_Process.SDLProgram_status.SDLP_EXIT)
                 {
                     switch (DLstatus)
@@ -1905,7 +1903,6 @@ namespace GalteTix
             bool Result = false;
             IsDifferentPartition = false;
             CheckPartitionStatusIsSuccess = false;
-            DLstatus = StreamingDL_Process.SDLProgram_status.SDLP_WAIT;
             while (DLstatus != StreamingDL_Process.SDLProgram_status.SDLP_EXIT)
             {
                 switch (DLstatus)
