@@ -242,7 +242,8 @@ namespace GalteTix
         public System.Threading.AutoResetEvent[] Streaming_Exit_Events;
         /// <summary>
         /// Written by the receive thread and read by the sequencer threads. Each sequencer resets
-        /// it to SDLCMD_Waiting right after a send, so an older reply cannot satisfy the new wait.
+        /// it to SDLCMD_Waiting just before it writes a command, so an older reply cannot satisfy
+        /// the new wait and a quick reply is not overwritten.
         /// </summary>
         public StreamingDLCMDType StreamingDLResponse_CurrentState;
         private delegate void UIPercentageCallback(string text);
